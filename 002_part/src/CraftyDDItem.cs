@@ -119,7 +119,7 @@ public class CraftyDDItem : MonoBehaviour
 		}
 		// A catch-all slot defers to the screen's auto-equip choice; a null result makes
 		// doDropItem send the item back.
-		if (cont != null && cont.type == Item.EquipType.ET_All)  {
+		if (cont != null && cont.type == Item.EquipType.autoequip)  {
 			cont = this._cs.findAutoequipContainer(itm, cont.name);
 			if (cont != null) {
 				log += "Autoequip container " + cont.name + "\n";
@@ -138,7 +138,7 @@ public class CraftyDDItem : MonoBehaviour
 		string log = string.Empty;
 		// A container accepts the item if it takes any type, matches the item's slot, or is a
 		// character target.
-		if (container != null && (container.type == Item.EquipType.ET_None || container.type == itm.slot || container is CraftyDDCharacter)) {
+		if (container != null && (container.type == Item.EquipType.inventory || container.type == itm.slot || container is CraftyDDCharacter)) {
 			log += "got a container: " + container +"\n";
 			// The screen decides the outcome: moveback returns the item to mParent, delete
 			// destroys it, and noaction skips the screen refresh.

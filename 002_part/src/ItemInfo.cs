@@ -167,7 +167,7 @@ public class ItemInfo : MonoBehaviour
 					}
 				}
 			}
-			if (itm.slot != Item.EquipType.CONSUMABLE) {
+			if (itm.slot != Item.EquipType.noequip) {
 				btEquip.bt.isEnabled = true;
 				btEquip.act = ItemAction.equip;
 			} else {

@@ -60,12 +60,12 @@ namespace PRIVIVAN
 			}
 			public string getShipName(string passage)
 			{
-				return DortenixLocalization.Loca(getPassageData(passage).valname);
+				return CraftyLocalization.Loca(getPassageData(passage).valname);
 			}
 			public string getShipType(string passage)
 			{
 				BuildingState c = getPassageData(passage);
-				return DortenixLocalization.Loca("hafen_ship_" + c.val1);
+				return CraftyLocalization.Loca("hafen_ship_" + c.val1);
 			}
 			public int getShipCost(string passage)
 			{

@@ -551,7 +551,7 @@ namespace PRIVIVAN.Model
 			foundPositions.Add (who.position, new targetDist (who.position, 0, -999));
 
 			Queue<Tile> posToProcess = new Queue<Tile> ();
-			foreach (var ntl in bs.board [who.position].Neighbours) {
+			foreach (Tile ntl in bs.board [who.position].Neighbours) {
 				if (ntl.Passable) {
 					posToProcess.Enqueue(ntl);
 				}
@@ -581,7 +581,7 @@ namespace PRIVIVAN.Model
 				if (dist <= maxdist + 2) {
 					// Searching for an optimal position, walking distance is less important now, as long 
 					// as it is not too far
-					foreach (var ntl in pos.Neighbours) {
+					foreach (Tile ntl in pos.Neighbours) {
 						if (!posToProcess.Contains(ntl) && !foundPositions.ContainsKey(ntl.LocationStraight) && ntl.Passable) {
 							posToProcess.Enqueue(ntl);
 						}

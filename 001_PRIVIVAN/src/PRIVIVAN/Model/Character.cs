@@ -283,7 +283,7 @@ namespace PRIVIVAN.Model {
 		/// </summary>
 		/// <param name="intname">Intname</param>
 		/// <param name="unique">unique erzwingen = true</param>
-		public virtual DurableEffect addDurableEffect (string intname, bool isunique)
+		public virtual DurableEffect addDurableEffect (string intname, bool isunique = false)
 		{
 			// Only "dead" may be added to a dead character. This is what lets die() mark the
 			// character after clearing its effects.

@@ -87,7 +87,7 @@ namespace PRIVIVAN.Model
 
                 // Only sections coming from non-default content are logged, to show which entries
                 // were overridden.
-                if (settingsType != ContentType.Default)
+                if (settingsType != ContentType.Core)
                 {
                     LogString.AppendLine("Updating entry with id '" + xmlNodeName + "' from " + settingsType.ToString());
                 }

@@ -178,7 +178,7 @@ namespace PRIVIVAN.Model
             return (!(_canusegrid.IndexOf(c) == -1));
         }
 
-        public List<ItemEffect> getByCondition(string[] cond)
+        public List<ItemEffect> getByCondition(params string[] cond)
         {
 
             List<ItemEffect> res = new List<ItemEffect>();

@@ -190,7 +190,7 @@ namespace PRIVIVAN.Model
         /// Adds to an existing matching stack, or starts a copy of itm at count 0 and then adds.
         /// The new entry has price 0 and its origin left at the defaults.
         /// </summary>
-        public void AddItem(Item itm, int count)
+        public void AddItem(Item itm, int count = 1)
         {
             ItemEntry entry = new ItemEntry();
             entry.item = itm;

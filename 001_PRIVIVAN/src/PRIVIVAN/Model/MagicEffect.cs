@@ -1,5 +1,4 @@
-using Anima2D;
-using Dice;
+using static Dice;
 using System;
 using UnityEngine;
 using Random = UnityEngine.Random;
@@ -78,6 +77,19 @@ namespace PRIVIVAN.Model {
 		public BaseMagicEffectSpawn (int skill, Character _caster) : base (skill, _caster)
 		{
 			isSpawn = true;
+		}
+
+		/// <summary>
+		/// Conjures the monster named by conjuresetting (its id), else monsterid, beside the target
+		/// on the caster's side of the running battle.
+		/// </summary>
+		protected void conjure (Character target, int monsterid)
+		{
+			int id;
+			if (!int.TryParse (conjuresetting, out id))
+				id = monsterid;
+			logDice (string.Format ("Conjuring monster {0} beside {1}", id, target.shortname));
+			spawn = MCPIF.cp.bs.spawnNewMonster (id, target.bc.position, caster.bc.teamnpc, true);
 		}
 	}
 }

@@ -1,9 +1,7 @@
-using Dice;
 using System;
 using System.Collections.Generic;
 using System.Xml;
 using UnityEngine;
-using PeldaVo.IF;
 
 namespace PRIVIVAN.Model 
 {
@@ -26,14 +24,14 @@ namespace PRIVIVAN.Model
 		public int numatk;
 		public int numshot;		// Bogenschuss
 		public int numthrow;		// Wurf
-		public Dice.Dice datk1;		
-		public Dice.Dice datk2;	
-		public Dice.Dice dshot;	//Bogenschussschaden
-		public Dice.Dice dthrow;	//Wurfschaden
+		public Dice datk1;		
+		public Dice datk2;	
+		public Dice dshot;	//Bogenschussschaden
+		public Dice dthrow;	//Wurfschaden
 		public string damageEffect;
 		public int damageEffectThres;
-		public Dice.Dice damageEffectChance;
-		public Dictionary<string, Dice.Dice> rolledAttribs;
+		public Dice damageEffectChance;
+		public Dictionary<string, Dice> rolledAttribs;
 		public Dictionary<string, int> fixedAttribs;
 		public string[] effectOnSpawn;
 
@@ -54,7 +52,7 @@ namespace PRIVIVAN.Model
 		public NPCDefinition (XmlNode rd)
 		{
 
-			rolledAttribs = new Dictionary<string, Dice.Dice>();
+			rolledAttribs = new Dictionary<string, Dice>();
 			fixedAttribs  = new Dictionary<string, int>();
 
 			monsterid = XmlTools.tryGetAttributeInt(rd.Attributes["id"]);
@@ -89,7 +87,7 @@ namespace PRIVIVAN.Model
 				try {
 					// Every child of attributes becomes a rolled attribute named after its
 					// element; malformed dice are skipped with a warning.
-					rolledAttribs [r.Name] = new Dice.Dice (r);
+					rolledAttribs [r.Name] = new Dice (r);
 				} catch (System.FormatException) {
 					Debug.LogWarning ("Failed reading rolled Attribute " + r.Name + " of Monster " + monsterid);
 				}
@@ -105,7 +103,7 @@ namespace PRIVIVAN.Model
 			// Chance and threshold are only read when a damage effect is set, defaulting to 1W6
 			// and 5.
 			if (damageEffect != "") {
-				damageEffectChance = new Dice.Dice (XmlTools.tryGetChild (bat, "dmgeffectchance", "1W6", true));
+				damageEffectChance = new Dice (XmlTools.tryGetChild (bat, "dmgeffectchance", "1W6", true));
 				damageEffectThres = XmlTools.tryGetChildInt (bat, "dmgeffectthres", 5, true);
 			}
 
@@ -119,10 +117,10 @@ namespace PRIVIVAN.Model
 			}
 			effectOnSpawn = eff.ToArray ();
 
-			datk1 = new Dice.Dice(bat.SelectSingleNode("dmgatk1")); 
-			datk2 = new Dice.Dice(bat.SelectSingleNode("dmgatk2")); 
-			dshot = new Dice.Dice(bat.SelectSingleNode("dmgshot"));
-			dthrow = new Dice.Dice(bat.SelectSingleNode("dmgthrow")); 
+			datk1 = new Dice(bat.SelectSingleNode("dmgatk1")); 
+			datk2 = new Dice(bat.SelectSingleNode("dmgatk2")); 
+			dshot = new Dice(bat.SelectSingleNode("dmgshot"));
+			dthrow = new Dice(bat.SelectSingleNode("dmgthrow")); 
 		}			
 	}
 }//namespace

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using UnityEngine;
-using PeldaVo.IF;
 
 namespace PRIVIVAN.Model {
 	/// <summary>

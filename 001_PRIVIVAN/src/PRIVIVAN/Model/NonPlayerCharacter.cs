@@ -1,5 +1,4 @@
 using UnityEngine;
-using PeldaVo.IF;
 
 namespace PRIVIVAN.Model {
 	/// <summary>
@@ -71,14 +70,14 @@ namespace PRIVIVAN.Model {
 		/// <summary>
 		/// atk picks the first or second melee damage; any value other than 1 uses the second.
 		/// </summary>
-		public Dice.Dice getCurrentDamage(int atk = 1)
+		public Dice getCurrentDamage(int atk = 1)
 		{
 			// Unarmed damage uses item 0 as fists, adding the KK bonus; if that item is not a
 			// weapon, 1W6 is used.
 			if (currentWeapon == cAttackType.unarmed) {
 				// wir laden eine Fauste aus dem Repo (Schlag als Waffe)
 				Item i = new Item(0);
-				Dice.Dice d;
+				Dice d;
 				if (i.baseitem is WeaponDefinition) {
 					WeaponDefinition w = i.baseitem as WeaponDefinition;
 					d = w.damage;
@@ -86,27 +85,27 @@ namespace PRIVIVAN.Model {
 		
 				} else
 				{
-					d = new Dice.Dice("1W6");
+					d = new Dice("1W6");
 				}
 				return d;
 
 			} else if (currentWeapon == cAttackType.melee) {
 				if (atk == 1)
-					return new Dice.Dice(def.datk1);
+					return new Dice(def.datk1);
 				else
-					return new Dice.Dice(def.datk2);
+					return new Dice(def.datk2);
 
 			} else if (currentWeapon == cAttackType.ranged) {
-				return new Dice.Dice(def.dshot);
+				return new Dice(def.dshot);
 
 			} else if (currentWeapon == cAttackType.throwing) {
-				return new Dice.Dice(def.dthrow);
+				return new Dice(def.dthrow);
 
 			} else 	{
 				if (atk == 1)
-					return new Dice.Dice(def.datk1);
+					return new Dice(def.datk1);
 				else
-					return new Dice.Dice(def.datk2);
+					return new Dice(def.datk2);
 			}
 		}
 
@@ -229,7 +228,7 @@ namespace PRIVIVAN.Model {
             int wholemod = mod;
 
 			// The modifier passed in is used unchanged.
-			r = Dice.Dice.rollSkill (a1, a2, a3, skill, wholemod);
+			r = Dice.rollSkill (a1, a2, a3, skill, wholemod);
 
 			string SignedMod = wholemod.ToString ("+#;-#;");
 			string num = skill.ToString ();
@@ -268,7 +267,7 @@ namespace PRIVIVAN.Model {
 			else
 				target = evadeTarget;
 
-			Dice.SingleRoll r = Dice.Dice.rollBattle (target, mod);
+			Dice.SingleRoll r = Dice.rollBattle (target, mod);
 			string modstring = "";
 
 			// A zero modifier prints nothing.

@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Text.RegularExpressions;
-using KGFMapSystem;
-using KGFMapSystem.Model;
-using KGF2.SoundManagement;
 using System.IO;
 using System.Xml.Serialization;
-using KGF2;
 using System.Linq;
 
 namespace PRIVIVAN.Model

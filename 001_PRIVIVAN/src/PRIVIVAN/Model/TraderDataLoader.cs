@@ -51,7 +51,7 @@ namespace PRIVIVAN.Model {
 
                 // Add-on content may add towns that the base data does not define.
                 if (!TraderData.townTraderData.ContainsKey(townName)) {
-                    if (contentType != ContentType.BASE)
+                    if (contentType != ContentType.Core)
                         LogString
                             .AppendLine("Adding new town '" + townName + "' to trader data.");
                     TraderData.townTraderData.Add(townName, new TownTraderData());

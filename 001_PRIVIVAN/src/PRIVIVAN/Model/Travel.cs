@@ -109,7 +109,7 @@ namespace PRIVIVAN.Model
 			name = XmlTools.tryGetAttribute (x.Attributes ["name"], "");
 			fromTown = XmlTools.tryGetAttribute (x.Attributes ["from"], "");
 			toTown = XmlTools.tryGetAttribute (x.Attributes ["to"], "");
-			distance = XmlTools.tryGetAttributeInt (x.Attributes ["distance"], 0, autoCleanNA: true);
+			distance = XmlTools.tryGetAttributeInt (x.Attributes ["distance"], 0, dolog: true);
 			langtext = XmlTools.tryGetAttribute (x.Attributes ["langtext"], name);
 			// Enum.Parse is case-sensitive and throws on an unknown name. A missing attribute
 			// means land, and only land routes read roadtype segments.

@@ -1,5 +1,4 @@
 using UnityEngine;
-using MCDataFileLoader;
 
 namespace PRIVIVAN.Model
 {

@@ -1,0 +1,22 @@
+namespace PRIVIVAN.Model.MagicEffect
+{
+	/// <summary>
+	/// Rusts the target's weapon: its AT drops.
+	/// </summary>
+	public class Eisenrost : BaseMagicEffect
+	{
+		public Eisenrost(int skill, Character _caster) : base(skill, _caster)
+		{
+			cost = 4;
+		}
+		
+		public override void applyEffect(Dice.SkillRoll res, Character chara) {
+			casterDamage = 0;
+			effectiveCost = cost;
+			int magnitude = System.Math.Max(1, res.restskill);
+			logDice(string.Format("Casting {0} on {1} with Magnitude {2} (RestSkill {3})", "Eisenrost", chara.shortname, magnitude, res.restskill));
+			var de = chara.addDurableEffect("eisenrost");
+			de.effects["eisenrost"] = magnitude;
+		}
+	}
+}
