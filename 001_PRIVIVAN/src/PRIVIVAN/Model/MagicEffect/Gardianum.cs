@@ -1,7 +1,7 @@
 namespace PRIVIVAN.Model.MagicEffect
 {
 	/// <summary>
-	/// A shield that takes damage meant for the target.
+	/// A magic shield that takes the magical damage meant for the target.
 	/// </summary>
 	public class Gardianum : BaseMagicEffect
 	{
@@ -17,7 +17,7 @@ namespace PRIVIVAN.Model.MagicEffect
 			int bonus = System.Math.Max(1, res.restskill);
 			logDice(string.Format("Casting {0} on {1} with Bonus {2} (RestSkill {3})", "Gardianum", chara.shortname, bonus, res.restskill));
 			var de = chara.addDurableEffect("gardianum");
-			de.effects["gardianum"] = bonus;
+			de.effects["magicshield"] = bonus;
 		}
 	}
 }

@@ -17,7 +17,7 @@ namespace PRIVIVAN.Model.MagicEffect
 			int bonus = System.Math.Max(1, res.restskill);
 			logDice(string.Format("Casting {0} on {1} with Bonus {2} (RestSkill {3})", "LeibdesFeuers", chara.shortname, bonus, res.restskill));
 			var de = chara.addDurableEffect("feuerbann");
-			de.effects["immunetofire"] = bonus;
+			de.effects["feuerbann"] = bonus;
 		}
 	}
 }

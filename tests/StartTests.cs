@@ -1,0 +1,147 @@
+using System.Collections.Generic;
+using System.IO;
+using PRIVIVAN.Model;
+using UnityEngine;
+using Xunit;
+
+public class StartTests
+{
+	public StartTests() { Game.Start(); }
+
+	[Fact]
+	public void StartLoadsEveryLoaderAndRunsTheClock()
+	{
+		Assert.Equal(13, ItemDefinition.repo.Count);
+		Assert.True(CharacterClass.repo.ContainsKey("viking") && CharacterClass.repo.ContainsKey("zwerg"));
+		Assert.NotEmpty(DurableEffect.repo);
+		Assert.NotEmpty(NPCDefinition.repo);
+		Assert.NotEmpty(GlobalFight.repo);
+		Assert.NotEmpty(TravelRoute.repo);
+		Assert.NotEmpty(WonderDefinition.repo);
+		Assert.NotEmpty(BuildingEvent.repo);
+		Assert.NotEmpty(QuestDefinition.quest);
+		Assert.NotEmpty(Dungeondefinition.repo);
+		Assert.NotEmpty(TraderData.market);
+		Assert.Same(MCP.cp, MCPIF.cp);
+		Assert.Equal("Thorwal", MCP.cp.ap.loc.dungeon);
+		Assert.Equal(6, MCP.cp.ap.character.Count);
+
+		long before = MCPIF.currentTimeL;
+		Engine.Frame(1f);
+		Assert.Equal(before + 60, MCPIF.currentTimeL);
+	}
+
+	[Fact]
+	public void ContentPackageOverridesAndMergesCoreData()
+	{
+		string dlc = Path.Combine(Application.dataPath, "Data", "dlc", "testpack");
+		Directory.CreateDirectory(dlc);
+		try
+		{
+			File.WriteAllText(Path.Combine(dlc, "contentinfo.xml"),
+				"<contentinfo><combinedsettings>settings.xml</combinedsettings><loadorder>1</loadorder></contentinfo>");
+			File.WriteAllText(Path.Combine(dlc, "settings.xml"),
+				"<all><effects><effect intname=\"segen\" duration=\"48\"><type>blessing</type><mod key=\"MU\">3</mod></effect></effects>" +
+				"<sortiments><town id=\"market_all\"><trader type=\"waffen\" sellmult=\"0.9\"/></town></sortiments></all>");
+			ContentInfoLoader.Instance.Load();
+			new DurableEffectLoader().Load();
+			new TraderDataLoader().Load();
+
+			Assert.Equal(3, DurableEffect.repo["segen"].mods["MU"]);
+			Assert.Equal(2f, DurableEffect.repo["segen"].duration);
+			Assert.Equal(0.9f, TraderData.market["waffen"].sellmultiplier);
+			Assert.NotEmpty(TraderData.market["waffen"].items.entry);
+		}
+		finally
+		{
+			Directory.Delete(dlc, true);
+			new DurableEffectLoader().Load();
+			new TraderDataLoader().Load();
+		}
+		Assert.Equal(1, DurableEffect.repo["segen"].mods["MU"]);
+	}
+
+	[Fact]
+	public void LocalisationFormatsAndSwitchesLanguage()
+	{
+		var loca = CraftyLocalization.instance;
+		Assert.Equal("Die Gruppe ist voll.", CraftyLocalization.Loca("chartext_maxpartysize"));
+		Assert.Equal("Ein [FFFFFF]wichtiger[-] Text", loca.Get("hl_test"));
+		Assert.Equal("Ragnar reist bereits mit.", loca.Get("chartext_gotcompanion", "Ragnar"));
+		Assert.Equal("no_such_key", loca.Get("no_such_key"));
+		Assert.True(loca.KeyExists("text_cur_1"));
+		Assert.False(loca.KeyExists(""));
+		Assert.Equal("2 Dukaten 5 Silberstücke 1 Heller", loca.GetPrice(251));
+		Assert.Equal("1 Dukat", loca.GetPrice(100));
+		Assert.Equal("0 Heller", loca.GetPrice(0));
+		Assert.Equal("1 Unze", loca.GetWeight(1));
+		Assert.Equal("1.200 Uz", loca.GetWeight(1200, true));
+		Assert.Equal("180 Halbfinger", loca.GetSize(180));
+		try
+		{
+			loca.currentLanguage = "en";
+			Assert.Equal("The party is full.", CraftyLocalization.Loca("chartext_maxpartysize"));
+			Assert.Equal("2 ducats 5 silver pieces 1 haler", loca.GetPrice(251));
+		}
+		finally
+		{
+			loca.currentLanguage = "de";
+		}
+	}
+
+	[Fact]
+	public void RuleSettingsAnswerTheirQueries()
+	{
+		Assert.Equal(10, GlobalSettings.hostel.getMealCost(2));
+		Assert.Equal(15, GlobalSettings.hostel.getRoomCost(1, 2));
+		Assert.Equal(7, GlobalSettings.sys.GetBPLimit(10, 600).bp);
+		Assert.Equal(2, GlobalSettings.sys.GetBPLimit(10, 5000).bp);
+		Assert.Equal("3W6+1", GlobalSettings.charset.levelup.posattrib.getRoll(12).ToString());
+		Assert.Equal("2W6+1", GlobalSettings.charset.levelup.posattrib.getRoll(9).ToString());
+		Assert.Equal(1.5f, GlobalSettings.charset.getAPMultiplier(5));
+		Assert.Equal(1f, GlobalSettings.charset.getAPMultiplier(1));
+		Assert.Equal(0.5f, GlobalSettings.charset.getAPMultiplier(-5));
+		int cost = new Harbor("Thorwal").getShipCost("thorwal_prem_sea");
+		Assert.InRange(cost, 130, 170);
+		Assert.Contains(GlobalSettings.camp.findableHerbs[LandRouteType.road].getWeightedItemid(), new[] { 6, 8 });
+		Assert.Equal(6f, GlobalSettings.openingHours.openingHours["default_market"].hourMin);
+		Assert.Equal(2, GlobalSettings.tipsGemischtMax);
+		Assert.True(GlobalSettings.town.towninfo["Thorwal"].hastheft);
+		Assert.False(GlobalSettings.town.towninfo["Prem"].hastheft);
+	}
+
+	[Fact]
+	public void DifficultySettingRoundTrip()
+	{
+		var d = new DifficultySetting();
+		Assert.Equal(255, d.GetSetting());
+		d.FillBeginner();
+		Assert.Equal(0, d.GetSetting());
+		d.FillSetting(64 + 4 + 1);
+		Assert.True(d.Hunger && d.Fumble && d.CommonSickness);
+		Assert.False(d.Thirst || d.UncommonSickness);
+		Assert.Equal(69, d.GetSetting());
+	}
+
+	[Fact]
+	public void RandomNamesComeFromTheNameTexts()
+	{
+		string a = RandomName.generateName(true, 42);
+		Assert.Equal(a, RandomName.generateName(true, 42));
+		Assert.EndsWith("sson", a);
+		Assert.DoesNotContain("name_male", a);
+		string dwarf = RandomName.generateCharName(false, new List<string> { "dwarf" });
+		Assert.Contains(", Tochter des ", dwarf);
+	}
+
+	[Fact]
+	public void DebugDumpListsMembers()
+	{
+		var d = new DifficultySetting();
+		d.FillBeginner();
+		string dump = DebugTools.DebugDumper.Dump(d, "diff");
+		Assert.Contains("diff : Hunger", dump);
+		Assert.Contains("= False", dump);
+		Assert.Contains("diff : Thirst", DebugTools.DebugDumper.DumpList(d, "diff")[7]);
+	}
+}
