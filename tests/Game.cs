@@ -25,3 +25,37 @@ static class Game
 		Engine.Frame(0.01f);
 	}
 }
+
+static class Heroes
+{
+	/// <summary>
+	/// A hero of a class as the character generation makes one: the class's start values,
+	/// start equipment and LE/AE, then the derived values.
+	/// </summary>
+	public static PRIVIVAN.Model.PlayerCharacter New(string cls, string name = "Test")
+	{
+		Game.Start();
+		var pc = new PRIVIVAN.Model.PlayerCharacter(name, name + " Testsson");
+		pc.klasse = new PRIVIVAN.Model.CharacterClass(cls, 0);
+		var k = PRIVIVAN.Model.CharacterClass.repo[cls];
+		foreach (var s in k.startskill)
+		{
+			if (pc.skills.ContainsKey(s.Key)) pc.skills[s.Key].val = s.Value;
+			if (pc.weaponskills.ContainsKey(s.Key)) pc.weaponskills[s.Key].val = s.Value;
+		}
+		if (k.candomagic)
+		{
+			foreach (var s in k.startspell)
+				pc.magicskills[s.Key].val = s.Value;
+			pc.attribs["AE"].val = pc.attribs["cAE"].val = k.startae.rangeU;
+		}
+		foreach (var a in new[] { "MU", "KL", "CH", "FF", "GE", "IN", "KK" })
+			pc.attribs[a].val = 12;
+		pc.attribs["LE"].val = pc.attribs["cLE"].val = k.startle.rangeU;
+		pc.attribs["thirst"].val = 0;
+		foreach (var e in k.startequip)
+			pc.inventory[e.Key] = new PRIVIVAN.Model.Item(e.Value);
+		pc.inventoryChanged();
+		return pc;
+	}
+}

@@ -11,7 +11,7 @@ public class StartTests
 	[Fact]
 	public void StartLoadsEveryLoaderAndRunsTheClock()
 	{
-		Assert.Equal(13, ItemDefinition.repo.Count);
+		Assert.Equal(16, ItemDefinition.repo.Count);
 		Assert.True(CharacterClass.repo.ContainsKey("viking") && CharacterClass.repo.ContainsKey("zwerg"));
 		Assert.NotEmpty(DurableEffect.repo);
 		Assert.NotEmpty(NPCDefinition.repo);
