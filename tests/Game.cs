@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// One start of the game for the whole test run, as the example does it: the localisation object
-/// and MCP, then a frame. Personal folders (saves, characters) go to a fresh home folder.
+/// and MCP, then a frame. Personal folders (saves, characters) go to the documents of a fresh home.
 /// </summary>
 static class Game
 {
@@ -16,7 +16,7 @@ static class Game
 			return;
 		started = true;
 		string home = Path.Combine(Path.GetTempPath(), "privivan-tests-" + Environment.ProcessId);
-		Directory.CreateDirectory(home);
+		Directory.CreateDirectory(Path.Combine(home, "Documents"));
 		Environment.SetEnvironmentVariable("HOME", home);
 		var loca = new GameObject("_Localization").AddComponent<CraftyLocalization>();
 		loca.languages = new[] { "de", "en" };

@@ -184,4 +184,190 @@ public class HeroTests
 		Assert.InRange(afterAdd - pc.attr("cLE"), 2, 6);
 		Assert.Equal(10, pc.attr("KK"));
 	}
+
+	[Fact]
+	public void InventoryAndEquipmentRules()
+	{
+		var pc = Heroes.New("viking");
+		int weight = pc.invweight;
+		pc.addToInventory(new Item(4) { count = 15 });
+		pc.addToInventory(new Item(4) { count = 10 });
+		var arrows = pc.inventory.Where(kv => kv.Value != null && kv.Value.itemid == 4).Select(kv => kv.Value.count).ToList();
+		Assert.Equal(new[] { 20, 5 }, arrows);
+		Assert.Equal(weight + 50, pc.invweight);
+
+		string axe = pc.findFreeInventorySlot();
+		pc.addToInventory(new Item(2));
+		int atSword = pc.attr("AT");
+		pc.weaponskills["hiebwaffen"].atbonus = 3;
+		Assert.True(pc.moveInventoryItem(axe, "weapon"));
+		Assert.Equal(2, pc.inventory["weapon"].itemid);
+		Assert.Equal(1, pc.inventory[axe].itemid);
+		Assert.Equal(pc.atbase + 3, pc.attr("AT"));
+		Assert.NotEqual(atSword, pc.attr("AT"));
+
+		Assert.Equal("slotrestriction", Assert.Throws<RPGException>(() => pc.moveInventoryItem(axe, "chest")).Message);
+		string staff = pc.findFreeInventorySlot();
+		pc.addToInventory(new Item(12));
+		Assert.Equal("classrestriction", Assert.Throws<RPGException>(() => pc.moveInventoryItem(staff, "weapon")).Message);
+		Assert.Equal(1, pc.inventory[axe].itemid);
+
+		pc.moveInventoryItem("weapon", axe);
+		pc.inventory["shield"] = new Item(1);
+		Assert.Equal("twohanded", Assert.Throws<RPGException>(() => pc.moveInventoryItem(axe, "weapon")).Message);
+		Assert.Equal("maxcarryweight", Assert.Throws<RPGException>(() => pc.addToInventory(new Item(5) { count = 8 })).Message);
+
+		int bp = pc.attr("BP");
+		for (int i = 0; i < 4; i++) pc.addToInventory(new Item(5));
+		Assert.True(pc.attr("BP") < bp);
+
+		pc.moveInventoryItem("weapon", pc.findFreeInventorySlot());
+		pc.inventory["shield"] = null;
+		pc.moveInventoryItem(axe, "weapon");
+		pc.DamageWeapon("test", 2);
+		Assert.Equal(5, pc.inventory["weapon"].BF);
+		pc.breakItem("weapon");
+		Assert.True(pc.inventory["weapon"].isBroken);
+		Assert.Throws<RPGException>(() => pc.checkWeaponReady());
+	}
+
+	static string Slot(PlayerCharacter pc, int itemid) => pc.findInventoryItemWithId(itemid);
+
+	[Fact]
+	public void UseAndConsumeItems()
+	{
+		var pc = Heroes.New("viking");
+		pc.attribs["hunger"].val = 60;
+		string ration = Slot(pc, 6);
+		pc.consumeItem(ration);
+		Assert.Equal(20, pc.attr("hunger"));
+		Assert.Equal(2, pc.inventory[ration].count);
+
+		string water = Slot(pc, 7);
+		pc.attribs["thirst"].val = 70;
+		pc.consumeItem(water);
+		Assert.Equal(20, pc.attr("thirst"));
+		Assert.Equal(4, pc.inventory[water].uses);
+
+		pc.addToInventory(new Item(10));
+		string poison = Slot(pc, 10);
+		var entry = new ItemSet.ItemEntry { item = pc.inventory[poison], originslot = poison };
+		pc.operateItem(entry, "use");
+		Assert.True(pc.hasDurableEffect("gift_schwach"));
+		Assert.Null(pc.inventory[poison]);
+
+		pc.addToInventory(new Item(9));
+		string potion = Slot(pc, 9);
+		pc.operateItem(new ItemSet.ItemEntry { item = pc.inventory[potion], originslot = potion }, "use");
+		Assert.False(pc.hasDurableEffect("gift_schwach"));
+		Assert.Null(pc.inventory[potion]);
+
+		pc.addToInventory(new Item(15));
+		string scroll = Slot(pc, 15);
+		var e = Assert.Throws<RPGException>(() => pc.operateItem(new ItemSet.ItemEntry { item = pc.inventory[scroll], originslot = scroll }, "use"));
+		Assert.Equal("executescript", e.Message);
+		Assert.Equal("var scrollread = 1;", e.data[0]);
+		Assert.Equal(1, MCP.cp.getQuestState("q_letter").step);
+		Assert.Throws<RPGException>(() => pc.operateItem(new ItemSet.ItemEntry { originslot = "inventory20" }, "use"));
+	}
+
+	[Fact]
+	public void HungerThirstAndItemExpiryOverTime()
+	{
+		var pc = MCP.cp.ap.character[1];
+		pc.attribs["hunger"].val = 48;
+		pc.attribs["thirst"].val = 0;
+		pc.addToInventory(new Item(6));
+		pc.addToInventory(new Item(13));
+		string torch = Slot(pc, 13);
+		PassHours(3);
+		Assert.InRange(pc.attr("hunger"), 8, 12);
+		Assert.Equal("", Slot(pc, 6));
+		Assert.Equal(14, pc.inventory[torch].itemid);
+
+		pc.attribs["hunger"].val = 99;
+		int le = pc.attr("cLE");
+		PassHours(1);
+		Assert.True(pc.hasDurableEffect("eff_hunger"));
+		Assert.True(pc.attr("cLE") < le);
+		pc.modifyHunger(-60);
+		Assert.False(pc.hasDurableEffect("eff_hunger"));
+	}
+
+	[Fact]
+	public void RitualRaisesTheItemLevel()
+	{
+		var pc = Heroes.New("magician");
+		var ritual = pc.klasse.magicritual["stabzauber"];
+		Random.seed = SeedFor(3, 4, 5);
+		Assert.True(pc.executeRitual(ritual.level[0], 0));
+		Assert.Equal(1, pc.inventory["weapon"].level);
+		Assert.True(pc.inventory["weapon"].isMagical);
+		Assert.Equal(21, pc.attr("cAE"));
+		Assert.Equal("blockeffect", Assert.Throws<RPGException>(() => pc.executeRitual(ritual.level[1], 0)).Message);
+		pc.removeDurableEffect("stabzauber_block");
+		Assert.Equal("ritualitemmissing", Assert.Throws<RPGException>(() => pc.executeRitual(ritual.level[0], 0)).Message);
+		Assert.Equal("cantDoMagic", Assert.Throws<RPGException>(() => Heroes.New("viking").executeRitual(ritual.level[0], 0)).Message);
+	}
+
+	[Fact]
+	public void CastASpellOutsideBattle()
+	{
+		var pc = Heroes.New("magician");
+		var spell = pc.magicskills["armatrutz"];
+		spell.prepare(spell.val, pc);
+		Random.seed = SeedFor(2, 3, 4);
+		var res = pc.checkSpell("armatrutz", spell.getModifier(pc));
+		Assert.True(res.isSuccess);
+		spell.exec(res, pc, pc);
+		Assert.Equal(31 - 5, pc.attr("cAE"));
+		Assert.Equal(3 + 0, pc.durableEffect.Single(e => e.intname == "armatrutz").effects["RS"]);
+
+		var heal = pc.magicskills["balsam"];
+		heal.prepare(heal.val, pc);
+		Random.seed = SeedFor(20, 20, 5);
+		var failed = pc.checkSpell("balsam", heal.getModifier(pc));
+		Assert.True(failed.isBadFail);
+		Assert.Equal(26 - 6, pc.attr("cAE"));
+
+		pc.attribs["cAE"].val = 2;
+		Assert.Throws<RPGException>(() => pc.checkSpell("balsam"));
+		var doc = new System.Xml.XmlDocument();
+		doc.LoadXml("<spell intname=\"x\"><effect>nonsense</effect></spell>");
+		Assert.Throws<RPGException>(() => new MagicSkillType(doc.DocumentElement).executor(1, pc));
+	}
+
+	[Fact]
+	public void CharacterFileRoundTrip()
+	{
+		var pc = Heroes.New("viking", "Roundtrip");
+		pc.addDurableEffect("betrunken");
+		pc.inventory["weapon"].BF = 4;
+		pc.saveCharacter();
+		string file = System.IO.Path.Combine(GlobalSettings.CharacterPath, "roundtrip.privivan1char");
+		Assert.True(File.Exists(file));
+		var back = Load(file);
+		Assert.Equal("Roundtrip", back.shortname);
+		Assert.Equal("viking", back.klasse.id);
+		Assert.Equal(5, back.weaponskills["schwerter"].val);
+		Assert.Equal(4, back.inventory["weapon"].BF);
+		Assert.Equal(3, back.inventory[Slot(back, 6)].count);
+		Assert.True(back.hasDurableEffect("betrunken"));
+		Assert.Equal(10, back.attr("KL"));
+		Assert.Equal(pc.attr("AT"), back.attr("AT"));
+		Assert.False(string.IsNullOrEmpty(back.uniqueid));
+		back.saveCharacter();
+		var again = Load(System.IO.Path.Combine(GlobalSettings.CharacterPath, "roundtrip001.privivan1char"));
+		Assert.Equal(back.uniqueid, again.uniqueid);
+	}
+
+	static PlayerCharacter Load(string file)
+	{
+		using (var reader = new StreamReader(file))
+		{
+			var pc = (PlayerCharacter)new XmlSerializer(typeof(PlayerCharacter)).Deserialize(reader);
+			pc.doLoad();
+			return pc;
+		}
+	}
 }

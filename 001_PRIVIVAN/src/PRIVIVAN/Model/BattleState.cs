@@ -44,7 +44,7 @@ namespace PRIVIVAN.Model {
 		public BattleCharacter spawn;
 		public bool queueNeedResort;
 		public List<FightMonster> MonsterSpawnQueue { get; set; }
-		public Point boardsize { get; private set; }
+		public Point boardsize { get; set; }
 
 		public BattleState() {
 			chars = new List<BattleCharacter>();

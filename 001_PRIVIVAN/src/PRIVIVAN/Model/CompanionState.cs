@@ -16,7 +16,7 @@ namespace PRIVIVAN.Model {
 			get {
 				return _name;
 			}
-			private set {
+			set {
 				setName(value);
 			}
 		}

@@ -51,7 +51,6 @@ namespace PRIVIVAN.Model
 			lastInterval = other.lastInterval;
 		}
 
-		[XmlAttribute]
 		public override string intname
 		{
 			get { return _intname; }

@@ -50,7 +50,6 @@ namespace PRIVIVAN.Model
 		public string varusestype;
 
 
-		[XmlElement(Order=1)]
 		public int itemid
 		{
 			get { return _base.id; }
@@ -93,7 +92,6 @@ namespace PRIVIVAN.Model
 			}
 		}
 
-		[XmlElement(Order = 2)]
 		public int BF
 		{
 			get { return _bf; }

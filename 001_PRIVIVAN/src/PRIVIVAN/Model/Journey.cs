@@ -51,7 +51,7 @@ namespace PRIVIVAN.Model
             }
         }
 
-        public string breakReason { get; private set; }
+        public string breakReason { get; set; }
         [XmlIgnoreAttribute]
         public string breakDetail { get; private set; }
 

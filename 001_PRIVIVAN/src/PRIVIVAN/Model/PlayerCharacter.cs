@@ -207,7 +207,7 @@ namespace PRIVIVAN.Model
             }
         }
 
-        public string uniqueid { get; private set; }
+        public string uniqueid { get; set; }
 
         [XmlIgnore]
         public GodChoice god
