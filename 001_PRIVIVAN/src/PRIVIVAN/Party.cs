@@ -538,9 +538,8 @@ namespace PRIVIVAN
 					if(!int.TryParse(parts[1],out tipid)) { Debug.LogWarning("error parsing for tipcode "+tipcode+", failed to parse "+parts[1]); return false;}
 					if(!tips.ContainsKey(parts[0]))
 						return false;
-					// The result of containsTip is discarded, so this method returns false even
-					// for a known tip; a well-formed code is "area_number", e.g. "tipswaffen_3".
-					tips[parts[0]].containsTip(tipid);
+					// A well-formed code is "area_number", e.g. "tipswaffen_3".
+					return tips[parts[0]].containsTip(tipid);
 					
 				}
 				return false;
@@ -587,8 +586,8 @@ namespace PRIVIVAN
 				foreach(PartyPart pp in partypart)
 				{
 					//effects
-					needupdate=(needupdate || pp.runEffectExpiration());//this happens anyways after each fight
-					needItemUpdate=(needItemUpdate || pp.runItemExpiration());//ditto
+					needupdate=(pp.runEffectExpiration() || needupdate);//this happens anyways after each fight
+					needItemUpdate=(pp.runItemExpiration() || needItemUpdate);//ditto
 					//hunger
 					if(this.diff.Hunger || this.diff.Thirst)
 					{

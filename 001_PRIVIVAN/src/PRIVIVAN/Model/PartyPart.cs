@@ -402,9 +402,7 @@ namespace PRIVIVAN.Model {
 		public bool runEffectExpiration() {
 			bool ret = false;
 			foreach(PlayerCharacter c in character) {
-				// The short-circuit skips the remaining members once one reports true, so their
-				// expiry is not run in this call.
-				ret = ret || c.runEffectExpiration();
+				ret = c.runEffectExpiration() || ret;
 			}
 			return ret;
 		}
@@ -412,7 +410,7 @@ namespace PRIVIVAN.Model {
 		public bool runItemExpiration() {
 			bool ret = false;
 			foreach(PlayerCharacter p in character) {
-				ret = ret || p.runItemExpiration();
+				ret = p.runItemExpiration() || ret;
 			}
 			return ret;
 		}

@@ -157,10 +157,9 @@ namespace PRIVIVAN.Model
 			if (ev == null && events.ContainsKey (name)) {
 				ev = events [name];
 				foreach (var e in ev) {
-					// Random positions fall in 0.01 to 0.99, so only ranges on that scale can
-					// reach them.
+					// Random positions fall in 1 to 99 percent of the route.
 					if (e.israndom)
-						e.posperc = UnityEngine.Random.Range (0.01f, 0.99f);
+						e.posperc = UnityEngine.Random.Range (1f, 99f);
 				}
 			}
 			if (ev == null || ev.Count == 0)
