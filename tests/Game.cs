@@ -24,6 +24,14 @@ static class Game
 		new GameObject("MCP").AddComponent<MCP>();
 		Engine.Frame(0.01f);
 	}
+
+	/// <summary>A new game on the started program, for a test that changes the party.</summary>
+	public static PRIVIVAN.Model.Party NewGame()
+	{
+		Start();
+		MCP.NewGame();
+		return MCP.cp;
+	}
 }
 
 static class Heroes

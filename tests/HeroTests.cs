@@ -262,6 +262,7 @@ public class HeroTests
 		Assert.False(pc.hasDurableEffect("gift_schwach"));
 		Assert.Null(pc.inventory[potion]);
 
+		Game.NewGame();
 		pc.addToInventory(new Item(15));
 		string scroll = Slot(pc, 15);
 		var e = Assert.Throws<RPGException>(() => pc.operateItem(new ItemSet.ItemEntry { item = pc.inventory[scroll], originslot = scroll }, "use"));
@@ -274,7 +275,7 @@ public class HeroTests
 	[Fact]
 	public void HungerThirstAndItemExpiryOverTime()
 	{
-		var pc = MCP.cp.ap.character[1];
+		var pc = Game.NewGame().ap.character[1];
 		pc.attribs["hunger"].val = 48;
 		pc.attribs["thirst"].val = 0;
 		pc.addToInventory(new Item(6));

@@ -72,7 +72,7 @@ public class PartyTests
 	[Fact]
 	public void TimeExpiresEveryMembersEffectsAndChangesTheWeatherDaily()
 	{
-		var cp = MCP.cp;
+		var cp = Game.NewGame();
 		cp.diff.Hunger = false;
 		cp.diff.Thirst = false;
 		cp.removeDurableEffect("betrunken");
@@ -98,7 +98,7 @@ public class PartyTests
 	[Fact]
 	public void JourneyOverLandToArrival()
 	{
-		var cp = MCP.cp;
+		var cp = Game.NewGame();
 		var route = TravelRoute.repo["thorwal_prem"];
 		var j = new Journey(true, route, "Thorwal");
 		cp.journey = j;
@@ -135,7 +135,7 @@ public class PartyTests
 	[Fact]
 	public void HarborOfferBookingAndSeaJourney()
 	{
-		var cp = MCP.cp;
+		var cp = Game.NewGame();
 		var harbor = new Harbor("Thorwal");
 		Assert.StartsWith("shipname_", harbor.getShipName("thorwal_prem_sea"));
 		Assert.Equal("hafen_ship_0", harbor.getShipType("thorwal_prem_sea"));

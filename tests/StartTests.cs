@@ -22,6 +22,7 @@ public class StartTests
 		Assert.NotEmpty(QuestDefinition.quest);
 		Assert.NotEmpty(Dungeondefinition.repo);
 		Assert.NotEmpty(TraderData.market);
+		Game.NewGame();
 		Assert.Same(MCP.cp, MCPIF.cp);
 		Assert.Equal("Thorwal", MCP.cp.ap.loc.dungeon);
 		Assert.Equal(6, MCP.cp.ap.character.Count);

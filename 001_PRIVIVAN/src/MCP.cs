@@ -29,7 +29,7 @@ public class MCP : MonoBehaviour
 	{
 		wireHooks();
 		loadSettings();
-		newGame();
+		NewGame();
 	}
 
 	/// <summary>
@@ -92,7 +92,7 @@ public class MCP : MonoBehaviour
 	/// A new game: the default difficulty, the start time, the weather of its season, the party in
 	/// its start town with its inventories counted, and the quest triggers.
 	/// </summary>
-	static void newGame()
+	public static void NewGame()
 	{
 		var party = new Party();
 		party.diff = new DifficultySetting();

@@ -89,6 +89,8 @@ public class SerializableStringDictionary<TValue>
             return;
         }
 
+        // Skips whitespace, so the EndElement check and the key see the next real node.
+        reader.MoveToContent();
         while (reader.NodeType != System.Xml.XmlNodeType.EndElement) {
             // A missing key attribute yields null, and Add then throws ArgumentNullException.
             string key = reader.GetAttribute("key");
@@ -107,6 +109,7 @@ public class SerializableStringDictionary<TValue>
             reader.ReadEndElement();
 
             this.Add(key, value);
+            reader.MoveToContent();
         }
         reader.ReadEndElement();
     }

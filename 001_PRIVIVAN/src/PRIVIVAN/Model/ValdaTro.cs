@@ -314,9 +314,7 @@ namespace PRIVIVAN.Model {
 				result = healSickness(pp);
 				break;
 				
-			// Compared case-sensitively against type; checkPossible tests "repairweapon" in lower
-			// case.
-			case "repairWeapon":
+			case "repairweapon":
 				result = repairWeapon(pp);
 				break;
 				
