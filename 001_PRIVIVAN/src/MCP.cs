@@ -1,4 +1,6 @@
-using System;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
 using UnityEngine;
 using PRIVIVAN;
 using PRIVIVAN.Model;
@@ -106,6 +108,37 @@ public class MCP : MonoBehaviour
 			pc.inventoryChanged();
 		QuestDefinition.initGlobalTriggers();
 		Debug.Log("New game at " + party.ctime.date + " " + party.ctime.time + " in " + party.ap.loc.dungeon);
+	}
+
+	static string savePath(string name)
+	{
+		return GlobalSettings.SavegamePath + name + ".xml";
+	}
+
+	/// <summary>
+	/// Saves the running game under a name in the savegame folder.
+	/// </summary>
+	public static void SaveGame(string name)
+	{
+		cp.doSave();
+		using (var writer = new StreamWriter(savePath(name)))
+			new XmlSerializer(typeof(Party)).Serialize(writer, cp);
+	}
+
+	/// <summary>
+	/// Loads a saved game, which then goes on where it stood. A missing or unreadable file throws
+	/// and leaves the running game as it was.
+	/// </summary>
+	public static void LoadGame(string name)
+	{
+		var doc = new XmlDocument();
+		doc.Load(savePath(name));
+		var party = (Party)new XmlSerializer(typeof(Party)).Deserialize(new XmlNodeReader(doc));
+		Journey.FixAllJourneyXML(party, doc.DocumentElement);
+		cp = party;
+		party.doLoad();
+		party.loadingComplete();
+		Debug.Log("Loaded game " + name + " at " + party.ctime.date + " " + party.ctime.time);
 	}
 }
 
