@@ -16,6 +16,9 @@ public class MCP : MonoBehaviour
 	/// <summary>The party of the running game.</summary>
 	public static Party cp { get; private set; }
 
+	/// <summary>Runs the battles.</summary>
+	public BattleController battle;
+
 	/// <summary>The place the party is at, with the script engine its scripts run in.</summary>
 	public CurrentLocation currentLocation;
 
@@ -25,6 +28,7 @@ public class MCP : MonoBehaviour
 	{
 		mInst = this;
 		currentLocation = new CurrentLocation();
+		battle = new BattleController();
 	}
 
 	void Start()

@@ -1,0 +1,155 @@
+using System.Linq;
+using PRIVIVAN.Model;
+using Xunit;
+using Random = UnityEngine.Random;
+
+public class BattleTests
+{
+	[Fact]
+	public void GlobalFightsByLevel()
+	{
+		Game.Start();
+		Random.seed = 1;
+		var low = GlobalFight.getRandomFight("land_", 2);
+		Assert.Contains(low.name, new[] { "land_wolves", "land_orcs" });
+		Assert.Equal(2, GlobalFight.lastChoiceCount);
+		Assert.Equal("land_bandits", GlobalFight.getRandomFight("land_", 10).name);
+		Assert.Equal(1, GlobalFight.lastChoiceCount);
+		Assert.Equal("crypt_dead", GlobalFight.getRandomFight("crypt", 10).name);
+		Assert.Throws<RPGException>(() => GlobalFight.getRandomFight("land_", 30));
+		var bandits = GlobalFight.repo["land_bandits"];
+		Assert.Equal(3, bandits.monster.Count);
+		Assert.Equal(2, bandits.monster[2].startin);
+		Assert.Equal(2, bandits.loot.entry.Count);
+		Assert.Equal(10, GlobalFight.repo["land_wolves"].escape[0].escapeto.x);
+	}
+
+	[Fact]
+	public void FightRunsToVictory()
+	{
+		var cp = Game.NewGame();
+		var battle = MCP.mInst.battle;
+		battle.autoHeroes = true;
+		var bs = battle.StartBattle(GlobalFight.repo["land_wolves"]);
+		Assert.True(cp.inBattle);
+		Assert.Equal(8, bs.chars.Count);
+		Assert.All(bs.board.Values, t => Assert.NotNull(t.AllNeighbours));
+		var queue = bs.initiativequeue.Select(i => bs.chars[i].ini).ToList();
+		Assert.Equal(queue.OrderByDescending(i => i), queue);
+
+		int xpBefore = cp.ap.character.Sum(c => c.attr("XP"));
+		Assert.Equal(BattleResult.victory, battle.Run());
+		Assert.True(bs.chars.Where(c => c.isnpc).All(c => c.IsDead));
+		Assert.Equal(BattleResult.victory, battle.EndBattle());
+		Assert.False(cp.inBattle);
+		Assert.True(cp.ap.character.Sum(c => c.attr("XP")) >= xpBefore + bs.xp + 5 - cp.ap.character.Count);
+		Assert.Equal(2, cp.ap.getItemCount(6));
+		Assert.DoesNotContain(cp.ap.character[0].durableEffect, e => e.isBattleEffect);
+	}
+
+	[Fact]
+	public void HeroesFleeToTheEscapeTarget()
+	{
+		var cp = Game.NewGame();
+		var battle = MCP.mInst.battle;
+		battle.autoHeroes = false;
+		var bs = battle.StartBattle(GlobalFight.repo["land_wolves"]);
+		var north = bs.board[new Point(BattleController.BoardSize / 2, BattleController.BoardSize - 1)];
+		for (int i = 0; i < 200 && !bs.battleOver(); i++)
+		{
+			battle.Run();
+			if (!bs.battleOver())
+				battle.execMoveCharacterTo(north, true);
+		}
+		Assert.Equal(BattleResult.fleeordie, bs.result);
+		Assert.Contains(cp.ap.character, c => c.escaped);
+		battle.EndBattle();
+		Assert.Equal(10, cp.ap.loc.coords.x);
+		Assert.Equal(20, cp.ap.loc.coords.z);
+		Assert.Equal(0, cp.ap.getItemCount(6));
+	}
+
+	[Fact]
+	public void AttackRulesCriticalFumbleAndXP()
+	{
+		var cp = Game.NewGame();
+		var battle = MCP.mInst.battle;
+		var bs = battle.StartBattle(GlobalFight.repo["land_orcs"]);
+		var hero = bs.chars.First(c => !c.isnpc);
+		var orc = bs.chars.First(c => c.isnpc);
+		hero.chara.attribs["AT"].val = 30;
+		orc.blocksLeft = 0;
+		orc.chara.attribs["RS"].val = 0;
+		orc.chara.attribs["cLE"].val = orc.chara.attribs["LE"].val = 100;
+
+		int seed = 0;
+		for (; ; seed++) { Random.seed = seed; if (Random.Range(1, 21) == 1) break; }
+		Random.seed = seed;
+		hero.meleeLeft = 1;
+		bs.calculateAttack(hero, orc, true);
+		int crit = 100 - orc.chara.attr("cLE");
+		Assert.Equal("hit", bs.catkResult);
+		Assert.True(crit >= 2 && crit % 2 == 0);
+
+		for (seed = 0; ; seed++) { Random.seed = seed; if (Random.Range(1, 21) == 20 && Random.Range(1, 21) > 0) break; }
+		hero.chara.attribs["AT"].val = -30;
+		Random.seed = seed;
+		hero.meleeLeft = 1;
+		bs.calculateAttack(hero, orc, true);
+		Assert.Equal("miss", bs.catkResult);
+		Assert.Equal("atbumbler", bs.catkNoDamageReason);
+
+		Assert.Equal(1.5f, GlobalSettings.charset.getAPMultiplier(orc.npc.level + 3 - bs.avgPartyLevel + 3));
+		bs.killemall();
+		Assert.True(bs.battleOver());
+		Assert.Equal(BattleResult.victory, bs.result);
+		Assert.True(bs.xp >= 2);
+		battle.EndBattle();
+	}
+
+	static int SeedFor(params int[] faces)
+	{
+		for (int s = 0; ; s++)
+		{
+			Random.seed = s;
+			if (faces.All(f => Random.Range(1, 21) == f))
+				return s;
+		}
+	}
+
+	[Fact]
+	public void DamageAndSpawnSpellsInBattle()
+	{
+		var cp = Game.NewGame();
+		var mage = Heroes.New("magician", "Mage");
+		cp.ap.character[0] = mage;
+		var battle = MCP.mInst.battle;
+		var bs = battle.StartBattle(GlobalFight.repo["land_orcs"]);
+		var caster = bs.chars.First(c => c.chara == mage);
+		var orc = bs.chars.First(c => c.isnpc);
+		int le = orc.chara.attr("cLE");
+		int ae = mage.attr("cAE");
+
+		Random.seed = SeedFor(2, 3, 4);
+		bs.calculateSpell(caster, orc, "fulminictus", -99);
+		Assert.Contains(bs.catkResult, new[] { "hit", "hitDie" });
+		Assert.Equal(le - bs.catkDamage, orc.chara.attr("cLE"));
+		Assert.True(bs.catkDamage >= 2);
+		Assert.Equal(ae - 4, mage.attr("cAE"));
+
+		int count = bs.chars.Count;
+		mage.magicskills["skelettarius"].val = 10;
+		Random.seed = SeedFor(2, 3, 4);
+		bs.calculateSpell(caster, caster, "skelettarius", -99);
+		Assert.Equal("spawn", bs.catkResult);
+		Assert.Equal(count + 1, bs.chars.Count);
+		Assert.False(bs.spawn.teamnpc);
+		Assert.Equal(2, bs.spawn.npc.monsterid);
+		Assert.Contains(bs.spawn, bs.pcai.teamList);
+
+		Random.seed = SeedFor(20, 20, 20);
+		bs.calculateSpell(caster, orc, "horriphobus", -99);
+		Assert.Equal("miss", bs.catkResult);
+		battle.EndBattle();
+	}
+}
