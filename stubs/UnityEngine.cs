@@ -14,7 +14,14 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name { get; set; }
+        string _name;
+
+        /// <summary>A component's name is its game object's.</summary>
+        public string name
+        {
+            get { return this is Component c && c.gameObject != null ? c.gameObject._name : _name; }
+            set { if (this is Component c && c.gameObject != null) c.gameObject._name = value; else _name = value; }
+        }
 
         internal bool destroyed;
 
@@ -104,7 +111,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component
         {
             var c = (T)Activator.CreateInstance(typeof(T), true);
-            c.name = name;
             c.gameObject = this;
             components.Add(c);
             Invoke(c, "Awake", null);
@@ -189,6 +195,9 @@ namespace UnityEngine
     {
         Transform _parent;
         internal readonly List<Transform> children = new List<Transform>();
+
+        public int childCount { get { return children.Count; } }
+        public Transform GetChild(int index) { return children[index]; }
 
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = new Vector3(1, 1, 1);

@@ -182,12 +182,9 @@ public class CraftyDDItem : MonoBehaviour
 	{
 		if (this._cs != null)
 		{
-			// Without a prior drag mParent is unset, and doDropItem needs it as the source
-			// container.
-			if (this.mParent == null)
-			{
-				this.mParent = this.mTrans.parent;
-			}
+			// doDropItem needs the source container: the slot the item is in now, not the one an
+			// earlier drag started from.
+			this.mParent = this.mTrans.parent;
 			if (this.mParent.name.Contains("inventory"))
 			{
 				doDropItem(this._cs.findAutoequipContainer(itm, "et_all"));
