@@ -82,18 +82,15 @@ public class BattleTests
 		orc.chara.attribs["RS"].val = 0;
 		orc.chara.attribs["cLE"].val = orc.chara.attribs["LE"].val = 100;
 
-		int seed = 0;
-		for (; ; seed++) { Random.seed = seed; if (Random.Range(1, 21) == 1) break; }
-		Random.seed = seed;
+		Random.seed = Rolls.SeedFor(1);
 		hero.meleeLeft = 1;
 		bs.calculateAttack(hero, orc, true);
 		int crit = 100 - orc.chara.attr("cLE");
 		Assert.Equal("hit", bs.catkResult);
 		Assert.True(crit >= 2 && crit % 2 == 0);
 
-		for (seed = 0; ; seed++) { Random.seed = seed; if (Random.Range(1, 21) == 20 && Random.Range(1, 21) > 0) break; }
 		hero.chara.attribs["AT"].val = -30;
-		Random.seed = seed;
+		Random.seed = Rolls.SeedFor(20);
 		hero.meleeLeft = 1;
 		bs.calculateAttack(hero, orc, true);
 		Assert.Equal("miss", bs.catkResult);
@@ -107,15 +104,6 @@ public class BattleTests
 		battle.EndBattle();
 	}
 
-	static int SeedFor(params int[] faces)
-	{
-		for (int s = 0; ; s++)
-		{
-			Random.seed = s;
-			if (faces.All(f => Random.Range(1, 21) == f))
-				return s;
-		}
-	}
 
 	[Fact]
 	public void DamageAndSpawnSpellsInBattle()
@@ -130,7 +118,7 @@ public class BattleTests
 		int le = orc.chara.attr("cLE");
 		int ae = mage.attr("cAE");
 
-		Random.seed = SeedFor(2, 3, 4);
+		Random.seed = Rolls.SeedFor(2, 3, 4);
 		bs.calculateSpell(caster, orc, "fulminictus", -99);
 		Assert.Contains(bs.catkResult, new[] { "hit", "hitDie" });
 		Assert.Equal(le - bs.catkDamage, orc.chara.attr("cLE"));
@@ -139,7 +127,7 @@ public class BattleTests
 
 		int count = bs.chars.Count;
 		mage.magicskills["skelettarius"].val = 10;
-		Random.seed = SeedFor(2, 3, 4);
+		Random.seed = Rolls.SeedFor(2, 3, 4);
 		bs.calculateSpell(caster, caster, "skelettarius", -99);
 		Assert.Equal("spawn", bs.catkResult);
 		Assert.Equal(count + 1, bs.chars.Count);
@@ -147,7 +135,7 @@ public class BattleTests
 		Assert.Equal(2, bs.spawn.npc.monsterid);
 		Assert.Contains(bs.spawn, bs.pcai.teamList);
 
-		Random.seed = SeedFor(20, 20, 20);
+		Random.seed = Rolls.SeedFor(20, 20, 20);
 		bs.calculateSpell(caster, orc, "horriphobus", -99);
 		Assert.Equal("miss", bs.catkResult);
 		battle.EndBattle();

@@ -5,17 +5,6 @@ using Random = UnityEngine.Random;
 
 public class DiceTests
 {
-	/// <summary>A seed whose first W20 (as Dice throws it) is the given face.</summary>
-	static int SeedForFirstW20(int face)
-	{
-		for (int s = 0; ; s++)
-		{
-			Random.seed = s;
-			if (Random.Range(1, 21) == face)
-				return s;
-		}
-	}
-
 	[Fact]
 	public void ExpressionRoundTripAndError()
 	{
@@ -43,7 +32,7 @@ public class DiceTests
 	[Fact]
 	public void AttributeCheckOnBothSidesOfTarget()
 	{
-		int s = SeedForFirstW20(12);
+		int s = Rolls.SeedFor(12);
 		Random.seed = s;
 		Assert.True(Dice.rollAttribute(10, 2).isSuccess);
 		Random.seed = s;
@@ -66,17 +55,17 @@ public class DiceTests
 	[Fact]
 	public void BattleRollCriticalAndFumbleNeedConfirmation()
 	{
-		Random.seed = SeedForFirstW20(1);
+		Random.seed = Rolls.SeedFor(1);
 		var crit = Dice.rollBattle(30, 0);
 		Assert.Equal(1, crit.roll);
 		Assert.Equal(Dice.RollResult.criticalSuccess, crit.res);
 
-		Random.seed = SeedForFirstW20(20);
+		Random.seed = Rolls.SeedFor(20);
 		var fumble = Dice.rollBattle(-5, 0);
 		Assert.Equal(20, fumble.roll);
 		Assert.True(fumble.isBadFail);
 
-		Random.seed = SeedForFirstW20(20);
+		Random.seed = Rolls.SeedFor(20);
 		var saved = Dice.rollBattle(30, 0);
 		Assert.Equal(Dice.RollResult.failure, saved.res);
 		Assert.InRange(saved.confirm, 1, 20);

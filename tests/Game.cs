@@ -67,3 +67,17 @@ static class Heroes
 		return pc;
 	}
 }
+
+static class Rolls
+{
+	/// <summary>A seed whose first W20 throws are the given faces, in order.</summary>
+	public static int SeedFor(params int[] faces)
+	{
+		for (int s = 0; ; s++)
+		{
+			UnityEngine.Random.seed = s;
+			if (System.Linq.Enumerable.All(faces, f => UnityEngine.Random.Range(1, 21) == f))
+				return s;
+		}
+	}
+}

@@ -32,40 +32,30 @@ public class HeroTests
 		Assert.Equal(5, mage.spellval("fulminictus"));
 	}
 
-	/// <summary>A seed whose first three W20 are the given faces, tried in order.</summary>
-	static int SeedFor(params int[] faces)
-	{
-		for (int s = 0; ; s++)
-		{
-			Random.seed = s;
-			if (faces.All(f => Random.Range(1, 21) == f))
-				return s;
-		}
-	}
 
 	[Fact]
 	public void ChecksRollAgainstAttributesSkillsAndWeapons()
 	{
 		var pc = Heroes.New("viking");
-		Random.seed = SeedFor(13);
+		Random.seed = Rolls.SeedFor(13);
 		Assert.False(pc.checkAttribute("MU").isSuccess);
-		Random.seed = SeedFor(13);
+		Random.seed = Rolls.SeedFor(13);
 		var a = pc.checkAttribute("MU", 1);
 		Assert.True(a.isSuccess);
 		Assert.Equal(13, a.roll);
 
-		Random.seed = SeedFor(13, 10, 13);
+		Random.seed = Rolls.SeedFor(13, 10, 13);
 		var s = pc.checkSkill("zechen", 0);
 		Assert.Equal(4 - 1 - 1, s.restskill);
 		Assert.True(s.isSuccess);
-		Random.seed = SeedFor(13, 10, 13);
+		Random.seed = Rolls.SeedFor(13, 10, 13);
 		Assert.False(pc.checkSkill("zechen", -3).isSuccess);
 
 		pc.addDurableEffect("eff_hunger");
-		Random.seed = SeedFor(13, 10, 13);
+		Random.seed = Rolls.SeedFor(13, 10, 13);
 		Assert.Equal(4 - 1 - 0 - 3, pc.checkSkill("zechen", 0).restskill);
 
-		Random.seed = SeedFor(1, 5);
+		Random.seed = Rolls.SeedFor(1, 5);
 		Assert.Equal(Dice.RollResult.criticalSuccess, pc.checkWeapon("AT").res);
 		Assert.Throws<NotSupportedException>(() => pc.checkAttribute("XX"));
 		Assert.Throws<NotSupportedException>(() => pc.checkSkill("fliegen", 0));
@@ -300,7 +290,7 @@ public class HeroTests
 	{
 		var pc = Heroes.New("magician");
 		var ritual = pc.klasse.magicritual["stabzauber"];
-		Random.seed = SeedFor(3, 4, 5);
+		Random.seed = Rolls.SeedFor(3, 4, 5);
 		Assert.True(pc.executeRitual(ritual.level[0], 0));
 		Assert.Equal(1, pc.inventory["weapon"].level);
 		Assert.True(pc.inventory["weapon"].isMagical);
@@ -317,7 +307,7 @@ public class HeroTests
 		var pc = Heroes.New("magician");
 		var spell = pc.magicskills["armatrutz"];
 		spell.prepare(spell.val, pc);
-		Random.seed = SeedFor(2, 3, 4);
+		Random.seed = Rolls.SeedFor(2, 3, 4);
 		var res = pc.checkSpell("armatrutz", spell.getModifier(pc));
 		Assert.True(res.isSuccess);
 		spell.exec(res, pc, pc);
@@ -326,7 +316,7 @@ public class HeroTests
 
 		var heal = pc.magicskills["balsam"];
 		heal.prepare(heal.val, pc);
-		Random.seed = SeedFor(20, 20, 5);
+		Random.seed = Rolls.SeedFor(20, 20, 5);
 		var failed = pc.checkSpell("balsam", heal.getModifier(pc));
 		Assert.True(failed.isBadFail);
 		Assert.Equal(26 - 6, pc.attr("cAE"));
