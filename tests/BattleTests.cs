@@ -96,11 +96,11 @@ public class BattleTests
 		Assert.Equal("miss", bs.catkResult);
 		Assert.Equal("atbumbler", bs.catkNoDamageReason);
 
-		Assert.Equal(1.5f, GlobalSettings.charset.getAPMultiplier(orc.npc.level + 3 - bs.avgPartyLevel + 3));
+		Assert.Equal(1, bs.avgPartyLevel);
 		bs.killemall();
 		Assert.True(bs.battleOver());
 		Assert.Equal(BattleResult.victory, bs.result);
-		Assert.True(bs.xp >= 2);
+		Assert.Equal(2 * 10, bs.xp);
 		battle.EndBattle();
 	}
 

@@ -85,12 +85,11 @@ public class PartyTests
 		Assert.Contains(msgs, m => m.what == "charupdate");
 		Assert.Equal(hunger, cp.ap.character[3].attr("hunger"));
 
-		Random.seed = 11;
-		var before = cp.weather.ToString();
+		var yesterday = Enumerable.Range(0, 24).Select(h => cp.weather.getTemp(h * PRIVIVANTime.oneHour)).ToArray();
 		int day = cp.ctime.day;
 		cp.advanceCurrentTime((int)(cp.ctime.timestamplong % PRIVIVANTime.oneDay == 0 ? 1 : PRIVIVANTime.oneDay - cp.ctime.timestamplong % PRIVIVANTime.oneDay + 60));
 		Assert.NotEqual(day, cp.ctime.day);
-		Assert.NotNull(cp.weather);
+		Assert.Equal(yesterday, cp.get48hTemp().Take(24));
 		cp.diff.Hunger = true;
 		cp.diff.Thirst = true;
 	}
