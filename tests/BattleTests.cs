@@ -96,6 +96,13 @@ public class BattleTests
 		Assert.Equal("miss", bs.catkResult);
 		Assert.Equal("atbumbler", bs.catkNoDamageReason);
 
+		orc.chara.attribs["KK"].val = 17;
+		orc.npc.destroyWeapon();
+		Assert.Equal(cAttackType.unarmed, orc.npc.currentWeapon);
+		Assert.Equal("1W6+2", orc.npc.getCurrentDamage().ToString());
+		Assert.Equal("1W6+2", orc.npc.getCurrentDamage().ToString());
+		Assert.Equal("1W6", ((WeaponDefinition)new Item(0).baseitem).damage.ToString());
+
 		Assert.Equal(1, bs.avgPartyLevel);
 		bs.killemall();
 		Assert.True(bs.battleOver());

@@ -80,7 +80,7 @@ namespace PRIVIVAN.Model {
 				Dice d;
 				if (i.baseitem is WeaponDefinition) {
 					WeaponDefinition w = i.baseitem as WeaponDefinition;
-					d = w.damage;
+					d = new Dice(w.damage);
 					d.modifier += w.kkmod(attr("KK"));
 		
 				} else
