@@ -164,7 +164,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>What the engine does each frame: Start once before the first Update, then Update.</summary>
+    /// <summary>What the engine does each frame for active objects: Start once before the first Update, then Update.</summary>
     public static class Engine
     {
         public static void Frame(float deltaTime)
@@ -173,13 +173,14 @@ namespace UnityEngine
             foreach (var go in GameObject.live.ToList())
                 foreach (var c in go.components.OfType<MonoBehaviour>().ToList())
                 {
+                    if (!go.activeSelf || c.destroyed)
+                        continue;
                     if (!c.started)
                     {
                         c.started = true;
                         GameObject.Invoke(c, "Start", null);
                     }
-                    if (go.activeSelf && !c.destroyed)
-                        GameObject.Invoke(c, "Update", null);
+                    GameObject.Invoke(c, "Update", null);
                 }
             Time.time += deltaTime;
         }

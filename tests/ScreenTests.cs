@@ -238,8 +238,8 @@ public class ScreenTests
 		box.leftVal = Widget<UILabel>("leftval", go);
 		box.rightCap = Widget<UILabel>("rightcap", go);
 		box.rightVal = Widget<UILabel>("rightval", go);
-		go.SetActive(false);
 		Engine.Frame(0.01f);
+		go.SetActive(false);
 
 		int got = -99;
 		CraftyDistributeBox.ShowDistribute("hl_test", new CraftyDistributeBox.Info("text_412", 10), new CraftyDistributeBox.Info("text_413", 4), 6, v => got = v);
