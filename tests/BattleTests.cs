@@ -29,7 +29,6 @@ public class BattleTests
 	{
 		var cp = Game.NewGame();
 		var battle = MCP.mInst.battle;
-		battle.autoHeroes = true;
 		var bs = battle.StartBattle(GlobalFight.repo["land_wolves"]);
 		Assert.True(cp.inBattle);
 		Assert.Equal(8, bs.chars.Count);
@@ -38,7 +37,13 @@ public class BattleTests
 		Assert.Equal(queue.OrderByDescending(i => i), queue);
 
 		int xpBefore = cp.ap.character.Sum(c => c.attr("XP"));
-		Assert.Equal(BattleResult.victory, battle.Run());
+		for (int i = 0; i < 2000 && !bs.battleOver(); i++)
+		{
+			battle.Run();
+			if (!bs.battleOver())
+				battle.RunTurn();
+		}
+		Assert.Equal(BattleResult.victory, bs.result);
 		Assert.True(bs.chars.Where(c => c.isnpc).All(c => c.IsDead));
 		Assert.Equal(BattleResult.victory, battle.EndBattle());
 		Assert.False(cp.inBattle);
@@ -52,7 +57,6 @@ public class BattleTests
 	{
 		var cp = Game.NewGame();
 		var battle = MCP.mInst.battle;
-		battle.autoHeroes = false;
 		var bs = battle.StartBattle(GlobalFight.repo["land_wolves"]);
 		var north = bs.board[new Point(BattleController.BoardSize / 2, BattleController.BoardSize - 1)];
 		for (int i = 0; i < 200 && !bs.battleOver(); i++)

@@ -17,8 +17,6 @@ public class BattleController : IBattleController
 
 	public BattleState bs;
 	public FightDefinition fight;
-	/// <summary>The AI also chooses for heroes that aren't AI-controlled (the party fights on its own).</summary>
-	public bool autoHeroes;
 
 	bool turnOver;
 	int lastEscapeDir = -1;
@@ -53,7 +51,7 @@ public class BattleController : IBattleController
 	}
 
 	/// <summary>
-	/// The current character's turn: the AI chooses until the turn is over.
+	/// The current character's turn: its side's AI chooses until the turn is over.
 	/// </summary>
 	public void RunTurn()
 	{
@@ -66,16 +64,13 @@ public class BattleController : IBattleController
 	}
 
 	/// <summary>
-	/// Runs turns until the battle is over; heroes that aren't AI-controlled need autoHeroes.
+	/// Runs the AI-controlled characters' turns until the battle is over or it is the turn of a
+	/// hero the player controls.
 	/// </summary>
 	public BattleResult Run(int maxTurns = 2000)
 	{
-		for (int i = 0; i < maxTurns && !bs.battleOver(); i++)
-		{
-			if (!bs.curChar.aicontrolled && !autoHeroes)
-				break;
+		for (int i = 0; i < maxTurns && !bs.battleOver() && bs.curChar.aicontrolled; i++)
 			RunTurn();
-		}
 		return bs.result;
 	}
 
