@@ -25,6 +25,12 @@ static class Game
 		Engine.Frame(0.01f);
 	}
 
+	/// <summary>Game time passes in one frame of the engine.</summary>
+	public static void PassHours(float hours)
+	{
+		Engine.Frame(hours * 3600f / PRIVIVAN.Model.GlobalSettings.time.normalTimeFactor);
+	}
+
 	/// <summary>A new game on the started program, for a test that changes the party.</summary>
 	public static PRIVIVAN.Model.Party NewGame()
 	{

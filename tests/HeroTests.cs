@@ -103,11 +103,6 @@ public class HeroTests
 		Assert.False(pc.levelupAvailable);
 	}
 
-	static void PassHours(float hours)
-	{
-		UnityEngine.Engine.Frame(hours * 3600f / GlobalSettings.time.normalTimeFactor);
-	}
-
 	[Fact]
 	public void DamageHealingAndTheDyingChain()
 	{
@@ -149,12 +144,12 @@ public class HeroTests
 
 		pc.dealDamage("fall", 37, Damagetype.mental, true);
 		Assert.True(pc.hasDurableEffect("dying"));
-		PassHours(7);
+		Game.PassHours(7);
 		pc.runEffectExpiration();
 		Assert.False(pc.hasDurableEffect("betrunken"));
 		Assert.Equal(12, pc.attr("KL"));
 		Assert.True(pc.hasDurableEffect("dying"));
-		PassHours(6);
+		Game.PassHours(6);
 		pc.runEffectExpiration();
 		Assert.True(pc.isDead);
 	}
@@ -166,10 +161,10 @@ public class HeroTests
 		pc.addDurableEffect("dumpfschaedel");
 		int afterAdd = pc.attr("cLE");
 		Assert.InRange(afterAdd, 33, 35);
-		PassHours(12);
+		Game.PassHours(12);
 		pc.runEffectExpiration();
 		Assert.Equal(afterAdd, pc.attr("cLE"));
-		PassHours(37);
+		Game.PassHours(37);
 		pc.runEffectExpiration();
 		Assert.InRange(afterAdd - pc.attr("cLE"), 2, 6);
 		Assert.Equal(10, pc.attr("KK"));
@@ -271,14 +266,14 @@ public class HeroTests
 		pc.addToInventory(new Item(6));
 		pc.addToInventory(new Item(13));
 		string torch = Slot(pc, 13);
-		PassHours(3);
+		Game.PassHours(3);
 		Assert.InRange(pc.attr("hunger"), 8, 12);
 		Assert.Equal("", Slot(pc, 6));
 		Assert.Equal(14, pc.inventory[torch].itemid);
 
 		pc.attribs["hunger"].val = 99;
 		int le = pc.attr("cLE");
-		PassHours(1);
+		Game.PassHours(1);
 		Assert.True(pc.hasDurableEffect("eff_hunger"));
 		Assert.True(pc.attr("cLE") < le);
 		pc.modifyHunger(-60);

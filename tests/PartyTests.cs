@@ -18,8 +18,6 @@ public class PartyTests
 		return p;
 	}
 
-	static void PassHours(float hours) => Engine.Frame(hours * 3600f / GlobalSettings.time.normalTimeFactor);
-
 	[Fact]
 	public void PartyMembersPartsMoneyAndItems()
 	{

@@ -56,7 +56,7 @@ public class WorldTests
 		state.expires = new PRIVIVANTime(cp.ctime.timestamplong + PRIVIVANTime.oneHourLong);
 		Assert.True(cp.hasBuildingState("Thorwal", "tavern_3"));
 		Assert.Equal(4, cp.getBuildingState("Thorwal", "tavern_3").val1);
-		Engine.Frame(2 * 3600f / GlobalSettings.time.normalTimeFactor);
+		Game.PassHours(2);
 		Assert.Equal(-1, cp.getBuildingState("Thorwal", "tavern_3").val1);
 		cp.setBuildingState("Thorwal", "temple_1", new BuildingState { val1 = 7 });
 		cp.removeBuildingState("Thorwal", "temple_1");
@@ -195,8 +195,8 @@ public class WorldTests
 		Assert.Equal("ragna", cp.cCompanion);
 		Assert.Contains(ragna, cp.ap.character);
 		Assert.False(cp.checkCompanionLeave());
-		Engine.Frame(11 * 86400f / GlobalSettings.time.normalTimeFactor / 10);
-		Engine.Frame(11 * 86400f / GlobalSettings.time.normalTimeFactor / 10 * 9);
+		Game.PassHours(11 * 24 / 10f);
+		Game.PassHours(11 * 24 / 10f * 9);
 		Assert.True(cp.checkCompanionLeave());
 		Assert.Same(ragna, cp.removeCompanion("ragna"));
 		Assert.DoesNotContain(ragna, cp.ap.character);

@@ -31,9 +31,7 @@ namespace PRIVIVAN.Model
 		{
 			this.intname = intname;
 			this.pc = pc;
-			mods = new SerializableStringDictionary<int>();
-			foreach (var m in template.mods)
-				mods.Add(m.Key, m.Value);
+			mods = copy(template.mods);
 			effectStart = now;
 			effectDuration = template.duration;
 			lastInterval = effectStart;
@@ -43,12 +41,18 @@ namespace PRIVIVAN.Model
 		{
 			intname = other.intname;
 			pc = other.pc;
-			mods = new SerializableStringDictionary<int>();
-			foreach (var m in other.mods)
-				mods.Add(m.Key, m.Value);
+			mods = copy(other.mods);
 			effectStart = other.effectStart;
 			effectDuration = other.effectDuration;
 			lastInterval = other.lastInterval;
+		}
+
+		static SerializableStringDictionary<int> copy(SerializableStringDictionary<int> from)
+		{
+			var to = new SerializableStringDictionary<int>();
+			foreach (var m in from)
+				to.Add(m.Key, m.Value);
+			return to;
 		}
 
 		public override string intname
