@@ -25,10 +25,14 @@ namespace UnityEngine
 
         internal bool destroyed;
 
+        /// <summary>A game object goes with its children and leaves its parent.</summary>
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go)
             {
+                foreach (var child in go.transform.children.ToList())
+                    Destroy(child.gameObject);
+                go.transform.parent = null;
                 foreach (var c in go.components.ToList())
                     Destroy(c);
                 GameObject.live.Remove(go);

@@ -74,6 +74,52 @@ public class BattleTests
 	}
 
 	[Fact]
+	public void HeroesAttackWhatTheyReachAndShootTheBow()
+	{
+		var cp = Game.NewGame();
+		var archer = cp.ap.character[0];
+		archer.addToInventory(new Item(3));
+		archer.addToInventory(new Item(4) { count = 20 });
+		archer.moveInventoryItem(archer.findInventoryItemWithId(3), "weapon");
+		archer.moveInventoryItem(archer.findInventoryItemWithId(4), "shield");
+		var battle = MCP.mInst.battle;
+		var bs = battle.StartBattle(GlobalFight.repo["land_wolves"]);
+		var wolf = bs.chars.First(c => c.isnpc);
+		int le = wolf.chara.attr("cLE");
+		var brawler = bs.chars.First(c => !c.isnpc && c.chara != archer);
+		while (bs.curChar != brawler)
+			bs.advanceIni();
+		int bp = brawler.currBP;
+		battle.execAttackCharacterAt(wolf);
+		Assert.Equal(le, wolf.chara.attr("cLE"));
+		Assert.Equal(bp, brawler.currBP);
+		Assert.Same(brawler, bs.curChar);
+
+		while (bs.curChar.chara != archer)
+			bs.advanceIni();
+		battle.execAttackCharacterAt(wolf);
+		Assert.Equal(19, archer.inventory["shield"].count);
+		Assert.Equal(0, bs.curChar.rangedLeft);
+		battle.EndBattle();
+	}
+
+	[Fact]
+	public void LootThatDoesNotFitStaysInTheBattle()
+	{
+		var cp = Game.NewGame();
+		foreach (var pc in cp.ap.character)
+			foreach (var slot in pc.inventory.Keys.Where(k => k.StartsWith("inventory")).ToList())
+				pc.inventory[slot] = new Item(11);
+		var battle = MCP.mInst.battle;
+		var bs = battle.StartBattle(GlobalFight.repo["land_wolves"]);
+		bs.killemall();
+		Assert.Equal(BattleResult.victory, battle.EndBattle());
+		Assert.False(cp.inBattle);
+		Assert.DoesNotContain(cp.ap.character[0].durableEffect, e => e.isBattleEffect);
+		Assert.Equal(6, bs.loot.entry.Single().item.itemid);
+	}
+
+	[Fact]
 	public void AttackRulesCriticalFumbleAndXP()
 	{
 		var cp = Game.NewGame();

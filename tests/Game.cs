@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// One start of the game for the whole test run, as the example does it: the localisation object
-/// and MCP, then a frame. Personal folders (saves, characters) go to the documents of a fresh home.
+/// and MCP, then a frame, and one more once the image store has read its files. Personal folders (saves, characters) go to the documents of a fresh home.
 /// </summary>
 static class Game
 {
@@ -22,6 +22,9 @@ static class Game
 		loca.languages = new[] { "de", "en" };
 		loca.startingLanguage = "de";
 		new GameObject("MCP").AddComponent<MCP>();
+		Engine.Frame(0.01f);
+		for (int i = 0; i < 500 && !PRIVIVAN.Model.GlobalImgRepo.isReady; i++)
+			System.Threading.Thread.Sleep(10);
 		Engine.Frame(0.01f);
 	}
 
@@ -43,8 +46,9 @@ static class Game
 static class Heroes
 {
 	/// <summary>
-	/// A hero of a class as the character generation makes one: the class's start values,
-	/// start equipment and LE/AE, then the derived values.
+	/// A hero of a class as the character generation makes one: attributes of 12, LE/AE at the
+	/// class's maximum, then the class's own start skills, spells, god gifts and equipment, and
+	/// the derived values as for a hero who joins the party.
 	/// </summary>
 	public static PRIVIVAN.Model.PlayerCharacter New(string cls, string name = "Test")
 	{
@@ -52,23 +56,14 @@ static class Heroes
 		var pc = new PRIVIVAN.Model.PlayerCharacter(name, name + " Testsson");
 		pc.klasse = new PRIVIVAN.Model.CharacterClass(cls, 0);
 		var k = PRIVIVAN.Model.CharacterClass.repo[cls];
-		foreach (var s in k.startskill)
-		{
-			if (pc.skills.ContainsKey(s.Key)) pc.skills[s.Key].val = s.Value;
-			if (pc.weaponskills.ContainsKey(s.Key)) pc.weaponskills[s.Key].val = s.Value;
-		}
-		if (k.candomagic)
-		{
-			foreach (var s in k.startspell)
-				pc.magicskills[s.Key].val = s.Value;
-			pc.attribs["AE"].val = pc.attribs["cAE"].val = k.startae.rangeU;
-		}
 		foreach (var a in new[] { "MU", "KL", "CH", "FF", "GE", "IN", "KK" })
 			pc.attribs[a].val = 12;
 		pc.attribs["LE"].val = pc.attribs["cLE"].val = k.startle.rangeU;
-		pc.attribs["thirst"].val = 0;
-		foreach (var e in k.startequip)
-			pc.inventory[e.Key] = new PRIVIVAN.Model.Item(e.Value);
+		if (k.candomagic)
+			pc.attribs["AE"].val = pc.attribs["cAE"].val = k.startae.rangeU;
+		k.initSkillsAndSpells(pc);
+		k.initInventory(pc);
+		pc.addCharRecalc();
 		pc.inventoryChanged();
 		return pc;
 	}

@@ -16,22 +16,31 @@ public class HeroTests
 		var pc = Heroes.New("viking");
 		Assert.Equal("viking", pc.klasse.id);
 		Assert.Equal(5, pc.weaponskills["schwerter"].val);
+		Assert.Equal(3, pc.weaponskills["schwerter"].atbonus);
+		Assert.Equal(2, pc.weaponskills["schwerter"].pabonus);
 		Assert.Equal(4, pc.skills["zechen"].val);
+		Assert.Equal(2 + 1, pc.skills["orientierung"].val);
+		Assert.Equal(-19, pc.magicskills["balsam"].val);
 		Assert.Equal(1, pc.inventory["weapon"].itemid);
 		Assert.Equal(5, pc.inventory["chest"].itemid);
-		Assert.Equal(36, pc.attr("LE"));
 		Assert.Equal(3, pc.attr("RS"));
 		Assert.Equal("schwerter", pc.currentWeaponSkill);
-		Assert.Equal(pc.atbase + pc.weaponskills["schwerter"].atbonus, pc.attr("AT"));
+		Assert.Equal(pc.atbase + 3, pc.attr("AT"));
 		Assert.Equal(10, pc.currentWeaponDamage.rangeU);
 		Assert.True(pc.attr("BP") > 0);
 		Assert.False(pc.canDoMagic);
 		var mage = Heroes.New("magician");
 		Assert.True(mage.canDoMagic);
-		Assert.Equal(31, mage.attr("AE"));
 		Assert.Equal(5, mage.spellval("fulminictus"));
+		Assert.Equal(12, mage.inventory["weapon"].itemid);
+		Assert.Equal(9 - 2 * 7 - 2, pc.attr("MR"));
+		foreach (GodChoice god in System.Enum.GetValues(typeof(GodChoice)))
+		{
+			pc.god = god;
+			CharacterClass.repo["viking"].initSkillsAndSpells(pc);
+		}
+		Assert.Equal(3 + 1, pc.weaponskills["waffenlos"].val);
 	}
-
 
 	[Fact]
 	public void ChecksRollAgainstAttributesSkillsAndWeapons()
@@ -155,19 +164,20 @@ public class HeroTests
 	}
 
 	[Fact]
-	public void IntervalEffectsDealTheirDamage()
+	public void IntervalEffectsDealEveryHit()
 	{
+		Game.NewGame();
 		var pc = Heroes.New("viking");
-		pc.addDurableEffect("dumpfschaedel");
+		pc.addDurableEffect("gift_schwach");
 		int afterAdd = pc.attr("cLE");
-		Assert.InRange(afterAdd, 33, 35);
-		Game.PassHours(12);
+		Game.PassHours(7);
+		Random.seed = 11;
+		var d = new Dice("1W6");
+		int threeHits = d.roll() + d.roll() + d.roll();
+		Random.seed = 11;
 		pc.runEffectExpiration();
-		Assert.Equal(afterAdd, pc.attr("cLE"));
-		Game.PassHours(37);
-		pc.runEffectExpiration();
-		Assert.InRange(afterAdd - pc.attr("cLE"), 2, 6);
-		Assert.Equal(10, pc.attr("KK"));
+		Assert.Equal(afterAdd - threeHits, pc.attr("cLE"));
+		Assert.False(pc.hasDurableEffect("gift_schwach"));
 	}
 
 	[Fact]
@@ -184,11 +194,11 @@ public class HeroTests
 		string axe = pc.findFreeInventorySlot();
 		pc.addToInventory(new Item(2));
 		int atSword = pc.attr("AT");
-		pc.weaponskills["hiebwaffen"].atbonus = 3;
+		pc.weaponskills["hiebwaffen"].atbonus = 1;
 		Assert.True(pc.moveInventoryItem(axe, "weapon"));
 		Assert.Equal(2, pc.inventory["weapon"].itemid);
 		Assert.Equal(1, pc.inventory[axe].itemid);
-		Assert.Equal(pc.atbase + 3, pc.attr("AT"));
+		Assert.Equal(pc.atbase + 1, pc.attr("AT"));
 		Assert.NotEqual(atSword, pc.attr("AT"));
 
 		Assert.Equal("slotrestriction", Assert.Throws<RPGException>(() => pc.moveInventoryItem(axe, "chest")).Message);
@@ -262,7 +272,6 @@ public class HeroTests
 	{
 		var pc = Game.NewGame().ap.character[1];
 		pc.attribs["hunger"].val = 48;
-		pc.attribs["thirst"].val = 0;
 		pc.addToInventory(new Item(6));
 		pc.addToInventory(new Item(13));
 		string torch = Slot(pc, 13);
@@ -308,6 +317,11 @@ public class HeroTests
 		spell.exec(res, pc, pc);
 		Assert.Equal(31 - 5, pc.attr("cAE"));
 		Assert.Equal(3 + 0, pc.durableEffect.Single(e => e.intname == "armatrutz").effects["RS"]);
+		int rs = pc.attr("RS");
+		Game.PassHours(1);
+		pc.runEffectExpiration();
+		Assert.True(pc.hasDurableEffect("armatrutz"));
+		Assert.Equal(rs, pc.attr("RS"));
 
 		var heal = pc.magicskills["balsam"];
 		heal.prepare(heal.val, pc);

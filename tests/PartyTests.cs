@@ -72,7 +72,6 @@ public class PartyTests
 	{
 		var cp = Game.NewGame();
 		cp.diff.Hunger = false;
-		cp.diff.Thirst = false;
 		cp.removeDurableEffect("betrunken");
 		cp.ap.character[2].addDurableEffect("betrunken");
 		cp.ap.character[3].addDurableEffect("betrunken");
@@ -89,13 +88,18 @@ public class PartyTests
 		Assert.NotEqual(day, cp.ctime.day);
 		Assert.Equal(yesterday, cp.get48hTemp().Take(24));
 		cp.diff.Hunger = true;
-		cp.diff.Thirst = true;
 	}
 
 	[Fact]
 	public void JourneyOverLandToArrival()
 	{
+		Game.Start();
+		UnityEngine.Random.seed = 5;
 		var cp = Game.NewGame();
+		var guide = cp.ap.character[0];
+		guide.skills["orientierung"].val = 20;
+		guide.skills["wildnisleben"].val = -19;
+		cp.addTip(2, "tipsgemischt");
 		var route = TravelRoute.repo["thorwal_prem"];
 		var j = new Journey(true, route, "Thorwal");
 		cp.journey = j;
@@ -120,6 +124,7 @@ public class PartyTests
 		Assert.Equal("arrival", reasons.Last());
 		Assert.Equal("Prem", j.breakDetail);
 		Assert.Contains("event", reasons);
+		Assert.Contains(2, cp.knownPlaces);
 		Assert.Equal(1, TravelRoute.events["thorwal_prem"].Count(e => e.israndom && e.posperc >= 1 && e.posperc <= 99));
 		Assert.True(j.percOnRoute >= 1);
 

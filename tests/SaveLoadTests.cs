@@ -60,12 +60,18 @@ public class SaveLoadTests
 	}
 
 	[Fact]
-	public void MissingOrUnreadableSaveLeavesTheGame()
+	public void MissingUnreadableOrRefusedSaveLeavesTheGame()
 	{
 		var cp = Game.NewGame();
 		Assert.Throws<FileNotFoundException>(() => MCP.LoadGame("nothing_saved"));
 		File.WriteAllText(GlobalSettings.SavegamePath + "broken.xml", "<Party><partypart>");
 		Assert.Throws<XmlException>(() => MCP.LoadGame("broken"));
 		Assert.Same(cp, MCP.cp);
+		MCP.SaveGame("unknown");
+		string file = GlobalSettings.SavegamePath + "unknown.xml";
+		File.WriteAllText(file, File.ReadAllText(file).Replace("<intname>betrunken</intname>", "<intname>no_such_effect</intname>"));
+		Assert.Throws<RPGException>(() => MCP.LoadGame("unknown"));
+		Assert.Same(cp, MCP.cp);
+		Assert.False(cp.isLoading);
 	}
 }

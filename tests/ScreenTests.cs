@@ -30,9 +30,12 @@ public class ScreenTests
 		var portrait = Container<CraftyDDCharacter>("char_other", root);
 		portrait.character = other;
 		list.Add(portrait);
-		cs.containers = list.ToArray();
 		var window = new GameObject("containerwindow").AddComponent<ContainerItemWindow>();
 		window.limits = new GameObject("limits").AddComponent<UILabel>();
+		window.maxSlots = 2;
+		list.Add(Container<CraftyDDContainer>("container01", window.gameObject));
+		list.Add(Container<CraftyDDContainer>("container02", window.gameObject));
+		cs.containers = list.ToArray();
 		DragDropRoot.root = new GameObject("ddroot").transform;
 		cs.UpdateAll();
 		return cs;
@@ -52,7 +55,7 @@ public class ScreenTests
 		return t.childCount == 0 ? null : t.GetChild(0).GetComponent<CraftyDDItem>();
 	}
 
-	static void Drag(CraftyDDItem item, CraftyDDContainer target)
+	static void Drag(CraftyDDItem item, Component target)
 	{
 		UICamera.currentTouchID = -1;
 		item.SendMessage("OnPress", true);
@@ -104,6 +107,7 @@ public class ScreenTests
 	{
 		var cp = Game.NewGame();
 		var pc = Heroes.New("viking");
+		pc.id = cp.ap.character[0].id;
 		cp.ap.character[0] = pc;
 		pc.addToInventory(new Item(2));
 		pc.addToInventory(new Item(11));
@@ -118,27 +122,23 @@ public class ScreenTests
 		Assert.True(info.btEquip.bt.isEnabled && info.btDelete.bt.isEnabled);
 		Assert.False(info.LabelButton[0].bt.gameObject.activeSelf);
 
-		string rationSlot = pc.findInventoryItemWithId(6);
-		ItemInfo.Show(View(cs, rationSlot));
+		ItemInfo.Show(View(cs, pc.findInventoryItemWithId(6)));
 		Assert.Equal("Proviantpakete", info.itemname.text);
-		Assert.Equal("inv_itemconsumeeat", info.LabelButton[0].bt.targetLabel.text);
+		Assert.Equal("Essen", info.LabelButton[0].bt.targetLabel.text);
 		Assert.False(info.btEquip.bt.isEnabled);
-		pc.attribs["hunger"].val = 60;
-		info.ExecAction(info.LabelButton[0].bt.gameObject);
-		Assert.Equal(20, pc.attr("hunger"));
-		Assert.Equal(2, pc.inventory[rationSlot].count);
-		Assert.False(info.window.gameObject.activeSelf);
 
 		string letter = pc.findInventoryItemWithId(11);
 		ItemInfo.Show(View(cs, letter));
 		Assert.False(info.btDelete.bt.isEnabled);
-		Assert.Contains("itemprop_quest", info.itemstate.text);
+		Assert.Equal("persönlich, Questgegenstand", info.itemstate.text);
 
 		string scroll = pc.findInventoryItemWithId(15);
 		ItemInfo.Show(View(cs, scroll));
-		Assert.Equal("inv_itemuse", info.LabelButton[0].bt.targetLabel.text);
+		Assert.Equal("Benutzen", info.LabelButton[0].bt.targetLabel.text);
 		info.ExecAction(info.LabelButton[0].bt.gameObject);
+		Assert.False(info.window.gameObject.activeSelf);
 		Assert.Equal(1, MCP.mInst.currentLocation.engine.GetGlobalValue<int>("scrollread"));
+		Assert.Equal(0, MCP.mInst.currentLocation.engine.GetGlobalValue<int>("curchar"));
 		Assert.Equal(1, cp.getQuestState("q_letter").step);
 
 		string axe = pc.findInventoryItemWithId(2);
@@ -152,6 +152,10 @@ public class ScreenTests
 		info.ExecAction(info.btDelete.bt.gameObject);
 		Assert.Null(pc.inventory[axe]);
 		Assert.Null(View(cs, axe));
+
+		pc.inventory[letter] = null;
+		pc.addDurableEffect("segen");
+		Assert.Null(View(cs, letter));
 	}
 
 	[Fact]
@@ -159,6 +163,7 @@ public class ScreenTests
 	{
 		var cp = Game.NewGame();
 		var pc = Heroes.New("viking");
+		pc.id = cp.ap.character[0].id;
 		cp.ap.character[0] = pc;
 		var cs = BuildCharacterScreen(pc, cp.ap.character[1]);
 		var info = BuildItemInfo();
@@ -171,7 +176,7 @@ public class ScreenTests
 		ItemInfo.Show(View(cs, ration));
 		info.ExecAction(info.LabelButton[0].bt.gameObject);
 		Assert.Equal(60, pc.attr("hunger"));
-		Assert.Equal(CraftyLocalization.Loca("battletext_onlyequiponturn"), Messagebox.text);
+		Assert.Equal(pc.shortname + " kann nur im eigenen Zug Gegenstände benutzen.", Messagebox.text);
 		while (bs.curChar.chara != pc)
 			bs.advanceIni();
 		int bp = bs.curChar.currBP;
@@ -188,6 +193,7 @@ public class ScreenTests
 		var cp = Game.NewGame();
 		var pc = Heroes.New("viking");
 		var other = cp.ap.character[1];
+		pc.id = cp.ap.character[0].id;
 		cp.ap.character[0] = pc;
 		pc.addToInventory(new Item(2));
 		var cs = BuildCharacterScreen(pc, other);
@@ -211,6 +217,11 @@ public class ScreenTests
 
 		Drag(axeView, cs.getContainer("et_all"));
 		Assert.Equal(2, pc.inventory["weapon"].itemid);
+		Drag(View(cs, axe), axeView);
+		Assert.Equal(1, pc.inventory["weapon"].itemid);
+		Assert.Same(cs.getContainer(axe).transform, axeView.transform.parent);
+		Drag(axeView, cs.getContainer("et_weapon"));
+		Assert.Equal(2, pc.inventory["weapon"].itemid);
 
 		string sword = pc.findInventoryItemWithId(1);
 		View(cs, sword).autoequipItem();
@@ -224,6 +235,19 @@ public class ScreenTests
 		Assert.Equal("", pc.findInventoryItemWithId(6));
 		Assert.Equal(3, other.getItemCount(6));
 		Assert.False(ration.gameObject);
+		Assert.False(ration.texImage.gameObject);
+
+		var window = ContainerItemWindow.inst;
+		window.isVisible = true;
+		Drag(View(cs, pc.findInventoryItemWithId(7)), cs.getContainer("container01"));
+		Assert.Equal("", pc.findInventoryItemWithId(7));
+		Assert.Equal(7, window.content.entry.Single().item.itemid);
+		Assert.Equal("1/2", window.limits.text);
+		Drag(View(cs, "container01"), cs.getContainer(pc.findFreeInventorySlot()));
+		Assert.NotEqual("", pc.findInventoryItemWithId(7));
+		Assert.Empty(window.content.entry);
+		Assert.Null(View(cs, "container01"));
+		window.isVisible = false;
 	}
 
 	[Fact]

@@ -30,6 +30,7 @@ public class StartTests
 		long before = MCPIF.currentTimeL;
 		Engine.Frame(1f);
 		Assert.Equal(before + 60, MCPIF.currentTimeL);
+		Assert.All(MCP.cp.ap.character, pc => Assert.False(pc.hasDurableEffect("eff_thirst")));
 	}
 
 	[Fact]
@@ -83,6 +84,7 @@ public class StartTests
 			loca.currentLanguage = "en";
 			Assert.Equal("The party is full.", CraftyLocalization.Loca("chartext_maxpartysize"));
 			Assert.Equal("2 ducats 5 silver pieces 1 haler", loca.GetPrice(251));
+			Assert.Contains(", son of ", RandomName.generateCharName(true, new List<string> { "dwarf" }));
 		}
 		finally
 		{
@@ -130,9 +132,12 @@ public class StartTests
 		string a = RandomName.generateName(true, 42);
 		Assert.Equal(a, RandomName.generateName(true, 42));
 		Assert.EndsWith("sson", a);
-		Assert.DoesNotContain("name_male", a);
-		string dwarf = RandomName.generateCharName(false, new List<string> { "dwarf" });
-		Assert.Contains(", Tochter des ", dwarf);
+		UnityEngine.Random.seed = 7;
+		foreach (bool male in new[] { true, false })
+			foreach (string kind in new[] { "dwarf", "elf", "thorwal" })
+				for (int i = 0; i < 100; i++)
+					Assert.DoesNotContain("name_", RandomName.generateCharName(male, new List<string> { kind }));
+		Assert.Contains(", Tochter des ", RandomName.generateCharName(false, new List<string> { "dwarf" }));
 	}
 
 	[Fact]

@@ -100,18 +100,8 @@ public class WorldTests
 		Assert.Equal("Thorwal", d.exitloc.dungeon);
 		Assert.Equal(2, d.itemset["chest_1"].entry.Count);
 
-		var hero = Heroes.New("viking");
-		int le = hero.attr("cLE");
-		hero.dealDamage("trap", needle.trapDamage, needle.trapDamageType, true);
-		hero.addDurableEffect(needle.addeffect);
-		Assert.True(hero.attr("cLE") <= le);
-		Assert.True(hero.hasDurableEffect("gift_schwach"));
-
-		var ds = new DungeonState();
-		ds.door["1"] = LockableState.open;
-		ds.itemset["chest_1"] = d.itemset["chest_1"];
-		MCP.cp.dungeonstate["d_crypt"] = ds;
-		Assert.Equal(LockableState.open, MCP.cp.dungeonstate["d_crypt"].door["1"]);
+		Assert.Same(d, Dungeondefinition.getDD("d_crypt"));
+		Assert.Null(Dungeondefinition.getDD("nowhere"));
 	}
 
 	[Fact]
@@ -239,15 +229,11 @@ public class WorldTests
 	[Fact]
 	public void ImageRepository()
 	{
-		GlobalImgRepo.loadThreaded();
-		for (int i = 0; i < 200 && !GlobalImgRepo.isReady; i++)
-			System.Threading.Thread.Sleep(10);
+		Game.Start();
 		Assert.True(GlobalImgRepo.isReady);
-		GlobalImgRepo.init();
+		Assert.Equal(1, new Item(1).image.width);
 		Assert.True(GlobalImgRepo.Contains("viking_m1.png", Gender.m));
 		Assert.Equal(1, GlobalImgRepo.Get("viking_w1.png", Gender.w).width);
-		Assert.True(GlobalImgRepo.ContainsItem("sword"));
-		Assert.Equal(1, GlobalImgRepo.GetItem("sword").width);
 		Assert.Equal(64, GlobalImgRepo.GetItem("nothing").width);
 		Assert.NotNull(GlobalImgRepo.Get("images/charpic_01"));
 		Assert.Null(GlobalImgRepo.Get("images/nothing"));

@@ -75,8 +75,9 @@ public class BattleController : IBattleController
 	}
 
 	/// <summary>
-	/// Ends the battle: XP on victory, weapon wear, the loot into the party's packs, and after a
-	/// flight the party stands at the fight's escape target.
+	/// Ends the battle: XP on victory, weapon wear, the loot into the party's packs (what doesn't
+	/// fit stays in the battle's loot), and after a flight the party stands at the fight's escape
+	/// target.
 	/// </summary>
 	public BattleResult EndBattle()
 	{
@@ -90,8 +91,16 @@ public class BattleController : IBattleController
 			bs.loot.Merge(won);
 		}
 		if (bs.result == BattleResult.victory)
-			foreach (var e in bs.loot.entry)
-				MCP.cp.ap.addToInventory(e.item);
+			foreach (var e in bs.loot.entry.ToList())
+				try
+				{
+					MCP.cp.ap.addToInventory(e.item);
+					bs.loot.entry.Remove(e);
+				}
+				catch (System.NotImplementedException full)
+				{
+					Debug.Log("Loot " + e.item.name + " stays in the battle: " + full.Message);
+				}
 		if (bs.result == BattleResult.fleeordie && lastEscapeDir != -1 && fight.escape[lastEscapeDir] != null)
 			MCP.cp.setLocation(fight.escape[lastEscapeDir].escapeto, fight.escape[lastEscapeDir].lookdir);
 		BattleResult result = bs.result;
@@ -111,9 +120,17 @@ public class BattleController : IBattleController
 			endTurn();
 	}
 
+	/// <summary>
+	/// An attack the attacker can't make (out of reach, none left) is refused with nothing spent.
+	/// </summary>
 	public void execAttackCharacterAt(BattleCharacter target)
 	{
 		BattleCharacter who = bs.curChar;
+		if (!who.canAttack(target))
+		{
+			Debug.Log(who.chara.shortname + " can't attack " + target.chara.shortname);
+			return;
+		}
 		bool melee = who.canAttack(target, cAttackType.melee);
 		bool isThrow = who.isnpc ? who.npc.currentWeapon == cAttackType.throwing : who.pc.hasItemEffect("throwing").Count > 0;
 		bs.calculateAttack(who, target, melee, !melee && isThrow);

@@ -7,7 +7,8 @@ using PRIVIVAN.Model;
 
 /// <summary>
 /// The game's main controller and its start: the engine creates it with the first scene. It wires
-/// the MCPIF hooks, loads every settings file, starts a new game and runs the game clock.
+/// the MCPIF hooks, loads every settings file, starts the image store's load, starts a new game
+/// and runs the game clock.
 /// </summary>
 public class MCP : MonoBehaviour
 {
@@ -35,15 +36,18 @@ public class MCP : MonoBehaviour
 	{
 		wireHooks();
 		loadSettings();
+		GlobalImgRepo.loadThreaded();
 		NewGame();
 	}
 
 	/// <summary>
-	/// Advances the party's clock by the frame time, faster while a journey moves, and steps the
-	/// journey.
+	/// Makes the image store's textures once its files are read, advances the party's clock by
+	/// the frame time, faster while a journey moves, and steps the journey.
 	/// </summary>
 	void Update()
 	{
+		if (GlobalImgRepo.isReady)
+			GlobalImgRepo.init();
 		if (cp == null)
 			return;
 		var t = GlobalSettings.time;
@@ -70,6 +74,7 @@ public class MCP : MonoBehaviour
 		MCPIF.getCurrentTime = () => cp.currentTime;
 		MCPIF.getCurrentTimeL = () => cp.ctime.timestamplong;
 		MCPIF.getCurrentParty = () => cp;
+		MCPIF.needCharacterUpdateCB = () => { if (CharacterScreen.mInst != null) CharacterScreen.mInst.UpdateAll(); };
 	}
 
 	/// <summary>
@@ -130,8 +135,8 @@ public class MCP : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Loads a saved game, which then goes on where it stood. A missing or unreadable file throws
-	/// and leaves the running game as it was.
+	/// Loads a saved game, which then goes on where it stood. A missing or unreadable file, or a
+	/// save that doLoad refuses, throws and leaves the running game as it was.
 	/// </summary>
 	public static void LoadGame(string name)
 	{
@@ -139,8 +144,18 @@ public class MCP : MonoBehaviour
 		doc.Load(savePath(name));
 		var party = (Party)new XmlSerializer(typeof(Party)).Deserialize(new XmlNodeReader(doc));
 		Journey.FixAllJourneyXML(party, doc.DocumentElement);
+		var running = cp;
 		cp = party;
-		party.doLoad();
+		try
+		{
+			party.doLoad();
+		}
+		catch
+		{
+			cp = running;
+			MCPIF.diff = running.diff;
+			throw;
+		}
 		party.loadingComplete();
 		Debug.Log("Loaded game " + name + " at " + party.ctime.date + " " + party.ctime.time);
 	}

@@ -8,7 +8,8 @@ using PRIVIVAN.Model;
 /// The inventory screen of one hero: its slot containers show the hero's items, and a move made
 /// on the screen is applied to the hero. Containers are named after the slots they show: the
 /// backpack slots by their slot name ("inventory01"), the equipment slots with the prefix "et_"
-/// ("et_weapon").
+/// ("et_weapon"), the slots of the container window beside it with the prefix "container"
+/// ("container01"); an item there is an entry of the window's content under its slot's name.
 /// </summary>
 public class CharacterScreen : MonoBehaviour
 {
@@ -39,6 +40,30 @@ public class CharacterScreen : MonoBehaviour
 		get { return containers.Where(c => !(c is CraftyDDCharacter) && playerChar.inventory.ContainsKey(SlotOf(c))); }
 	}
 
+	static bool isContainerSlot(CraftyDDContainer c)
+	{
+		return c.name.StartsWith("container", StringComparison.Ordinal);
+	}
+
+	/// <summary>The containers that show an item: the hero's slots, and the container window's while it is visible.</summary>
+	IEnumerable<CraftyDDContainer> shown
+	{
+		get { return slots.Concat(containers.Where(c => isContainerSlot(c) && ContainerItemWindow.inst.isVisible)); }
+	}
+
+	ItemSet.ItemEntry contentIn(CraftyDDContainer c)
+	{
+		return ContainerItemWindow.inst.content.entry.FirstOrDefault(e => e.originslot == c.name);
+	}
+
+	Item itemIn(CraftyDDContainer c)
+	{
+		if (!isContainerSlot(c))
+			return playerChar.inventory[SlotOf(c)];
+		var e = contentIn(c);
+		return e == null ? null : e.item;
+	}
+
 	public CraftyDDContainer getContainer(string name)
 	{
 		return containers.FirstOrDefault(c => c.name == name);
@@ -54,14 +79,17 @@ public class CharacterScreen : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Applies a drop to the hero: a move between slots (refused moves go back), or a hand-over
-	/// to another hero, which removes the item from this screen.
+	/// Applies a drop to the hero: a move between slots or into or out of the container window
+	/// (refused moves go back), or a hand-over to another hero, which removes the item from this
+	/// screen.
 	/// </summary>
 	public UpdateItemReturn UpdateItemPosition(CraftyDDContainer from, CraftyDDContainer to, CraftyDDItem item)
 	{
 		string fromSlot = SlotOf(from);
 		try
 		{
+			if (isContainerSlot(from) || isContainerSlot(to))
+				return moveContainerItem(from, to, item.itm);
 			if (to is CraftyDDCharacter)
 			{
 				PlayerCharacter other = (to as CraftyDDCharacter).character;
@@ -96,6 +124,33 @@ public class CharacterScreen : MonoBehaviour
 	}
 
 	/// <summary>
+	/// A move into, within or out of the container window: into a free slot of it, or out into
+	/// the inventory of the hero (or of the hero whose portrait it is dropped on), where the
+	/// hero's rules decide (a refusal throws).
+	/// </summary>
+	UpdateItemReturn moveContainerItem(CraftyDDContainer from, CraftyDDContainer to, Item itm)
+	{
+		if (isContainerSlot(to))
+		{
+			if (itemIn(to) != null)
+				return UpdateItemReturn.moveback;
+			if (isContainerSlot(from))
+			{
+				contentIn(from).originslot = to.name;
+				return UpdateItemReturn.movenormal;
+			}
+			playerChar.inventory[SlotOf(from)] = null;
+			playerChar.inventoryChanged();
+			ContainerItemWindow.inst.content.entry.Add(new ItemSet.ItemEntry { item = itm, originslot = to.name });
+			return UpdateItemReturn.movenormal;
+		}
+		var portrait = to as CraftyDDCharacter;
+		(portrait != null ? portrait.character : playerChar).addToInventory(itm);
+		ContainerItemWindow.inst.content.entry.Remove(contentIn(from));
+		return UpdateItemReturn.delete;
+	}
+
+	/// <summary>
 	/// Removes the item in the slot (a container name) from the hero.
 	/// </summary>
 	public void DeleteItem(string slot)
@@ -107,15 +162,16 @@ public class CharacterScreen : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Shows the hero's items: each item view goes to the container of the slot its item is in,
-	/// views of items the hero no longer has go, and an item without a view gets one. The engine
-	/// would wait for the delay; the views are placed at once.
+	/// Shows the hero's items and those of the visible container window: each item view goes to
+	/// the container of the slot its item is in, views of items no longer shown go, and an item
+	/// without a view gets one, with its image and count as children. The engine would wait for
+	/// the delay; the views are placed at once.
 	/// </summary>
 	public void UpdateAll(float delay = 0f)
 	{
 		foreach (var view in views.ToList())
 		{
-			var container = slots.FirstOrDefault(c => playerChar.inventory[SlotOf(c)] == view.itm);
+			var container = shown.FirstOrDefault(c => itemIn(c) == view.itm);
 			if (view.itm == null || container == null || !view.gameObject)
 			{
 				views.Remove(view);
@@ -125,15 +181,18 @@ public class CharacterScreen : MonoBehaviour
 			}
 			show(view, container);
 		}
-		foreach (var container in slots)
+		foreach (var container in shown)
 		{
-			Item itm = playerChar.inventory[SlotOf(container)];
+			Item itm = itemIn(container);
 			if (itm != null && !views.Any(v => v.itm == itm))
 			{
 				var go = new GameObject("item");
+				go.AddComponent<Collider>();
 				var view = go.AddComponent<CraftyDDItem>();
 				view.texImage = new GameObject("image").AddComponent<UITexture>();
+				view.texImage.transform.parent = go.transform;
 				view.lblCount = new GameObject("count").AddComponent<UILabel>();
+				view.lblCount.transform.parent = go.transform;
 				view.ddReceiverparent = ddReceiver;
 				view.cs = this;
 				view.itm = itm;
@@ -146,7 +205,7 @@ public class CharacterScreen : MonoBehaviour
 	void show(CraftyDDItem view, CraftyDDContainer container)
 	{
 		view.transform.parent = container.transform;
-		view.ie = new ItemSet.ItemEntry { item = view.itm, originslot = SlotOf(container), originpc = MCP.cp.ap.character.IndexOf(playerChar) };
+		view.ie = new ItemSet.ItemEntry { item = view.itm, originslot = SlotOf(container), originpc = playerChar.id };
 		view.updateItem();
 	}
 }

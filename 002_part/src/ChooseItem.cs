@@ -21,7 +21,7 @@ public static class ChooseItem
 		choices = new List<ItemSet.ItemEntry>();
 		foreach (var slot in pc.inventory)
 			if (slot.Value != null && slot.Value.baseitem.hasAction(which))
-				choices.Add(new ItemSet.ItemEntry { item = slot.Value, originslot = slot.Key, originpc = who });
+				choices.Add(new ItemSet.ItemEntry { item = slot.Value, originslot = slot.Key, originpc = pc.id });
 	}
 
 	public static void Choose(int index)

@@ -122,8 +122,8 @@ namespace PRIVIVAN
 				t2.charpic="images/charpic_02";
 				t1.id=1;
 				t2.id=2;
-				pp.character.Add(t1);
-				pp.character.Add(t2);
+				pp.addCharacter(t1);
+				pp.addCharacter(t2);
 				
 				t1=new PlayerCharacter("Rhenaya", "Rhenaya Schwertschwinger");
 				t2=new PlayerCharacter("Talimee", "Talimee Minnesang");
@@ -132,8 +132,8 @@ namespace PRIVIVAN
 				t2.charpic="images/charpic_04";
 				t1.id=3;
 				t2.id=4;
-				pp.character.Add(t1);
-				pp.character.Add(t2);
+				pp.addCharacter(t1);
+				pp.addCharacter(t2);
 				
 				t1=new PlayerCharacter("Tamion", "Tamion der Graue");
 				t2=new PlayerCharacter("Yarano", "Yarano Dunkelbaum");
@@ -141,8 +141,8 @@ namespace PRIVIVAN
 				t2.charpic="images/charpic_06";
 				t1.id=5;
 				t2.id=6;
-				pp.character.Add(t1);
-				pp.character.Add(t2);
+				pp.addCharacter(t1);
+				pp.addCharacter(t2);
 				Vector3 dummypos;
 				dummypos.x=58;
 				dummypos.y=1;

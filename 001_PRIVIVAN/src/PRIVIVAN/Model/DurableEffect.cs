@@ -131,15 +131,19 @@ namespace PRIVIVAN.Model
 		}
 
 		/// <summary>
-		/// Deals the damage of every interval that has passed since the last one.
+		/// Deals the damage of every interval that has passed since the last one. Intervals are
+		/// counted from the start, so a float clock's rounding neither adds nor drops one.
 		/// </summary>
 		public void executeIntervals()
 		{
 			float step = intervalLength;
 			float end = effectDuration == -1 ? now : System.Math.Min(now, effectStart + effectDuration);
-			while (pc != null && !pc.isDead && lastInterval + step <= end)
+			int done = (int)System.Math.Round((lastInterval - effectStart) / step);
+			int due = (int)((end - effectStart) / step + 0.001f);
+			while (pc != null && !pc.isDead && done < due)
 			{
-				lastInterval += step;
+				done++;
+				lastInterval = effectStart + done * step;
 				pc.dealDamage(intname, damage, damagetype, true);
 			}
 		}
