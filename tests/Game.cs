@@ -25,7 +25,7 @@ static class Game
 		Engine.Frame(0.01f);
 		for (int i = 0; i < 500 && !PRIVIVAN.Model.GlobalImgRepo.isReady; i++)
 			System.Threading.Thread.Sleep(10);
-		Engine.Frame(0.01f);
+		Engine.Frame(0f);
 	}
 
 	/// <summary>Game time passes in one frame of the engine.</summary>

@@ -93,13 +93,7 @@ public class PartyTests
 	[Fact]
 	public void JourneyOverLandToArrival()
 	{
-		Game.Start();
-		UnityEngine.Random.seed = 5;
 		var cp = Game.NewGame();
-		var guide = cp.ap.character[0];
-		guide.skills["orientierung"].val = 20;
-		guide.skills["wildnisleben"].val = -19;
-		cp.addTip(2, "tipsgemischt");
 		var route = TravelRoute.repo["thorwal_prem"];
 		var j = new Journey(true, route, "Thorwal");
 		cp.journey = j;
@@ -124,9 +118,24 @@ public class PartyTests
 		Assert.Equal("arrival", reasons.Last());
 		Assert.Equal("Prem", j.breakDetail);
 		Assert.Contains("event", reasons);
-		Assert.Contains(2, cp.knownPlaces);
 		Assert.Equal(1, TravelRoute.events["thorwal_prem"].Count(e => e.israndom && e.posperc >= 1 && e.posperc <= 99));
 		Assert.True(j.percOnRoute >= 1);
+
+		var guide = cp.ap.character[0];
+		guide.skills["orientierung"].val = 20;
+		guide.skills["wildnisleben"].val = -19;
+		cp.knownPlaces.Clear();
+		cp.addTip(2, "tipsgemischt");
+		foreach (var pc in cp.ap.character) pc.attribs["cAU"].val = pc.attr("AU");
+		var again = new Journey(true, route, "Thorwal") { percOnRoute = 0.69f };
+		cp.journey = again;
+		again.continueJourney(true);
+		UnityEngine.Random.seed = 5;
+		for (int frame = 0; frame < 100 && again.moving; frame++)
+			Engine.Frame(1f);
+		cp.journey = null;
+		Assert.Equal("event", again.breakReason);
+		Assert.Contains(2, cp.knownPlaces);
 
 		j.turnAround();
 		Assert.Equal(-1, j.travelDir);
