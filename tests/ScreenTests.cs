@@ -248,6 +248,22 @@ public class ScreenTests
 		Assert.Empty(window.content.entry);
 		Assert.Null(View(cs, "container01"));
 		window.isVisible = false;
+
+		pc.inventory["inventory15"] = new Item(6) { count = 2 };
+		pc.inventory["inventory16"] = new Item(6) { count = 4 };
+		cs.UpdateAll();
+		var two = View(cs, "inventory15");
+		Drag(two, cs.getContainer("inventory16"));
+		Assert.Equal(6, pc.inventory["inventory16"].count);
+		Assert.Null(pc.inventory["inventory15"]);
+		Assert.False(two.gameObject);
+		pc.inventory["inventory15"] = new Item(6) { count = 8 };
+		pc.inventory["inventory16"].count = 4;
+		cs.UpdateAll();
+		Drag(View(cs, "inventory15"), cs.getContainer("inventory16"));
+		Assert.Equal(10, pc.inventory["inventory16"].count);
+		Assert.Equal(2, pc.inventory["inventory15"].count);
+		Assert.Same(cs.getContainer("inventory15").transform, View(cs, "inventory15").transform.parent);
 	}
 
 	[Fact]

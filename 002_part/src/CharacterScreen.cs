@@ -80,7 +80,8 @@ public class CharacterScreen : MonoBehaviour
 
 	/// <summary>
 	/// Applies a drop to the hero: a move between slots or into or out of the container window
-	/// (refused moves go back), or a hand-over to another hero, which removes the item from this
+	/// (refused moves go back), a stack joining a stack of the same item (what is left goes
+	/// back), or a hand-over to another hero, which removes the item from this
 	/// screen.
 	/// </summary>
 	public UpdateItemReturn UpdateItemPosition(CraftyDDContainer from, CraftyDDContainer to, CraftyDDItem item)
@@ -109,6 +110,8 @@ public class CharacterScreen : MonoBehaviour
 				if (msg != string.Empty)
 					throw new RPGException(msg);
 			}
+			if (playerChar.checkStack(toSlot, fromSlot))
+				return playerChar.stackItems(toSlot, fromSlot) == 0 ? UpdateItemReturn.delete : UpdateItemReturn.moveback;
 			playerChar.moveInventoryItem(fromSlot, toSlot);
 			return UpdateItemReturn.movenormal;
 		}
