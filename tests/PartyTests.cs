@@ -148,8 +148,8 @@ public class PartyTests
 	{
 		var cp = Game.NewGame();
 		var harbor = new Harbor("Thorwal");
-		Assert.StartsWith("shipname_", harbor.getShipName("thorwal_prem_sea"));
-		Assert.Equal("hafen_ship_0", harbor.getShipType("thorwal_prem_sea"));
+		Assert.Contains(harbor.getShipName("thorwal_prem_sea"), new[] { "Seeadler", "Sturmvogel", "Efferds Gunst" });
+		Assert.Equal("Knorr", harbor.getShipType("thorwal_prem_sea"));
 		int cost = harbor.getShipCost("thorwal_prem_sea");
 		Assert.Equal(cost, harbor.getShipCost("thorwal_prem_sea"));
 		int hours = harbor.getShipTime("thorwal_prem_sea");

@@ -162,7 +162,7 @@ public class WorldTests
 		cp.modifyGodState(GodChoice.Ifirn, 15);
 		var gs = cp.getGodState(GodChoice.Firun);
 		int favour = gs.val;
-		blessing.execute(cp, gs);
+		Assert.Equal("Ein Segen liegt auf der Gruppe.", blessing.execute(cp, gs));
 		Assert.Equal(favour - 8, gs.val);
 		Assert.True(cp.ap.character.All(c => c.isDead || c.hasDurableEffect("segen")));
 

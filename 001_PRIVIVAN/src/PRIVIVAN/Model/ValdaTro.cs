@@ -260,12 +260,12 @@ namespace PRIVIVAN.Model {
 		
 		/// <summary>
 		/// Cost is paid before dispatch, so favour is spent even when the chosen branch reports
-		/// failure or the type matches no case.
+		/// failure or the type matches no case. A branch that answers with a key gets its text here.
 		/// </summary>
 		public string execute(Party theparty, GeneralState godstate) {
 			godstate.val = Mathf.Max(0,godstate.val - cost);
 			if (type == "none")
-				return loctext;
+				return CraftyLocalization.Loca(loctext);
 			
 			string result="";
 			PartyPart pp = theparty.ap;
@@ -325,7 +325,7 @@ namespace PRIVIVAN.Model {
 			default:
 				break;
 			}
-			return result;
+			return CraftyLocalization.Loca(result);
 		}
 		
 		string Feed(PartyPart p) {
@@ -351,7 +351,7 @@ namespace PRIVIVAN.Model {
 					);
 				}
 			}
-			// Returned raw as a key rather than passed through localization.
+			// Returned as a key; execute gives it its text.
 			return "failed_resurrect_nobody_dead";
 		}
 		
