@@ -65,6 +65,19 @@ namespace PRIVIVAN.Model {
 			MCPIF.LogDiceroll(txt, ConsoleLogType.magic);
 		}
 
+		/// <summary>
+		/// Costs the full cost and gives the target the named durable effect with its modifier mod
+		/// set to the spell's rest points, at least 1.
+		/// </summary>
+		protected void addBonusEffect (SkillRoll res, Character chara, string effect, string mod)
+		{
+			casterDamage = 0;
+			effectiveCost = cost;
+			int bonus = System.Math.Max(1, res.restskill);
+			logDice(string.Format("Casting {0} on {1} with Bonus {2} (RestSkill {3})", GetType().Name, chara.shortname, bonus, res.restskill));
+			chara.addDurableEffect(effect).effects[mod] = bonus;
+		}
+
 	}
 
 	/// <summary>

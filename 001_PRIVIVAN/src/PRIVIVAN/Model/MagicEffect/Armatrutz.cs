@@ -12,12 +12,7 @@ namespace PRIVIVAN.Model.MagicEffect
 		}
 		
 		public override void applyEffect(Dice.SkillRoll res, Character chara) {
-			casterDamage = 0;
-			effectiveCost = cost;
-			int bonus = System.Math.Max(1, res.restskill);
-			logDice(string.Format("Casting {0} on {1} with Bonus {2} (RestSkill {3})", "Armatrutz", chara.shortname, bonus, res.restskill));
-			var de = chara.addDurableEffect("armatrutz");
-			de.effects["RS"] = bonus;
+			addBonusEffect(res, chara, "armatrutz", "RS");
 		}
 	}
 }

@@ -12,12 +12,7 @@ namespace PRIVIVAN.Model.MagicEffect
 		}
 		
 		public override void applyEffect(Dice.SkillRoll res, Character chara) {
-			casterDamage = 0;
-			effectiveCost = cost;
-			int bonus = System.Math.Max(1, res.restskill);
-			logDice(string.Format("Casting {0} on {1} with Bonus {2} (RestSkill {3})", "FlimFlam", chara.shortname, bonus, res.restskill));
-			var de = chara.addDurableEffect("flimflam");
-			de.effects["flimflam"] = bonus;
+			addBonusEffect(res, chara, "flimflam", "flimflam");
 		}
 	}
 }
