@@ -22,6 +22,7 @@ public class BattleTests
 		Assert.Equal(2, bandits.monster[2].startin);
 		Assert.Equal(2, bandits.loot.entry.Count);
 		Assert.Equal(10, GlobalFight.repo["land_wolves"].escape[0].escapeto.x);
+		Assert.Equal("felsendungeon_1", new FightDefinition().getArena());
 	}
 
 	[Fact]
@@ -195,6 +196,35 @@ public class BattleTests
 		Random.seed = Rolls.SeedFor(20, 20, 20);
 		bs.calculateSpell(caster, orc, "horriphobus", -99);
 		Assert.Equal("miss", bs.catkResult);
+		battle.EndBattle();
+	}
+
+	[Fact]
+	public void AISpellSkipsATargetThatCarriesABadSpell()
+	{
+		var cp = Game.NewGame();
+		var mage = Heroes.New("magician", "Mage");
+		mage.magicskills["fulminictus"].val = 30;
+		cp.ap.character[0] = mage;
+		var battle = MCP.mInst.battle;
+		var bs = battle.StartBattle(GlobalFight.repo["land_orcs"]);
+		var caster = bs.chars.First(c => c.chara == mage);
+		var near = bs.chars.First(c => c.isnpc);
+		var far = bs.chars.Last(c => c.isnpc);
+		int y = 0;
+		foreach (var c in bs.chars)
+			c.setPosition(new Point(15, y++), bs.board);
+		caster.setPosition(new Point(2, 8), bs.board);
+		near.setPosition(new Point(4, 8), bs.board);
+		far.setPosition(new Point(2, 13), bs.board);
+		near.chara.addDurableEffect("boeserblick");
+		int nearLE = near.chara.attr("cLE"), farLE = far.chara.attr("cLE");
+		while (bs.curChar != caster)
+			bs.advanceIni();
+		Random.seed = 3;
+		battle.RunTurn();
+		Assert.Equal(nearLE, near.chara.attr("cLE"));
+		Assert.True(far.chara.attr("cLE") < farLE);
 		battle.EndBattle();
 	}
 }

@@ -270,15 +270,18 @@ public class HeroTests
 	[Fact]
 	public void HungerThirstAndItemExpiryOverTime()
 	{
-		var pc = Game.NewGame().ap.character[1];
+		var first = Game.NewGame().ap.character[0];
+		var pc = MCP.cp.ap.character[1];
 		pc.attribs["hunger"].val = 48;
 		pc.addToInventory(new Item(6));
 		pc.addToInventory(new Item(13));
-		string torch = Slot(pc, 13);
+		first.addToInventory(new Item(13));
+		string torch = Slot(pc, 13), firstTorch = Slot(first, 13);
 		Game.PassHours(3);
 		Assert.InRange(pc.attr("hunger"), 8, 12);
 		Assert.Equal("", Slot(pc, 6));
 		Assert.Equal(14, pc.inventory[torch].itemid);
+		Assert.Equal(14, first.inventory[firstTorch].itemid);
 
 		pc.attribs["hunger"].val = 99;
 		int le = pc.attr("cLE");

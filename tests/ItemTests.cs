@@ -93,6 +93,12 @@ public class ItemTests
 		b.rollChanceAndPrice(0.5f, 1.5f, 7);
 		Assert.Equal(a.entry.Select(e => e.price), b.entry.Select(e => e.price));
 		Assert.InRange(a.entry[0].price, 40, 120);
+
+		var torches = new ItemSet();
+		torches.AddItem(new Item(13));
+		var copy = new ItemSet(torches);
+		Assert.NotNull(torches.entry[0].item.expires);
+		Assert.Equal(torches.entry[0].item.expires.timestamplong, copy.entry[0].item.expires?.timestamplong);
 	}
 
 	[Fact]

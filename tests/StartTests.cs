@@ -41,24 +41,39 @@ public class StartTests
 		try
 		{
 			File.WriteAllText(Path.Combine(dlc, "contentinfo.xml"),
-				"<contentinfo><combinedsettings>settings.xml</combinedsettings><loadorder>1</loadorder></contentinfo>");
+				"<contentinfo><combinedsettings>settings.xml</combinedsettings><loadorder>1</loadorder>" +
+				"<assetbundle><filename>pics.bundle</filename><asset><path>images/testpack_pic.asset</path><type>Asset</type></asset></assetbundle></contentinfo>");
 			File.WriteAllText(Path.Combine(dlc, "settings.xml"),
 				"<all><effects><effect intname=\"segen\" duration=\"48\"><type>blessing</type><mod key=\"MU\">3</mod></effect></effects>" +
-				"<sortiments><town id=\"market_all\"><trader type=\"waffen\" sellmult=\"0.9\"/></town></sortiments></all>");
+				"<sortiments><town id=\"market_all\"><trader type=\"waffen\" sellmult=\"0.9\"/></town></sortiments>" +
+				"<classdefinition><class><id>zwerg</id><hasschool>true</hasschool><schools><school id=\"1\">Runen</school></schools>" +
+				"<magic><startspell><spell id=\"balsam\" withschool=\"1\">2</spell></startspell></magic></class></classdefinition></all>");
 			ContentInfoLoader.Instance.Load();
 			new DurableEffectLoader().Load();
 			new TraderDataLoader().Load();
+			new CharacterClassLoader().Load();
 
 			Assert.Equal(3, DurableEffect.repo["segen"].mods["MU"]);
 			Assert.Equal(2f, DurableEffect.repo["segen"].duration);
 			Assert.Equal(0.9f, TraderData.market["waffen"].sellmultiplier);
 			Assert.NotEmpty(TraderData.market["waffen"].items.entry);
+			var dwarf = CharacterClass.repo["zwerg"];
+			Assert.True(dwarf.candomagic);
+			Assert.Equal("Runen", dwarf.schools[1]);
+			Assert.Equal(2, dwarf.startspell["balsam"]);
+			Assert.Equal(1, dwarf.startspellschool["balsam"]);
+
+			var pc = Heroes.New("viking");
+			pc.charpic = "testpack_pic.png";
+			pc.doSave();
+			pc.doLoad();
 		}
 		finally
 		{
 			Directory.Delete(dlc, true);
 			new DurableEffectLoader().Load();
 			new TraderDataLoader().Load();
+			new CharacterClassLoader().Load();
 		}
 		Assert.Equal(1, DurableEffect.repo["segen"].mods["MU"]);
 	}
@@ -90,6 +105,14 @@ public class StartTests
 		{
 			loca.currentLanguage = "de";
 		}
+
+		PlayerPrefs.DeleteKey("Language");
+		var other = new GameObject("_Localization2").AddComponent<CraftyLocalization>();
+		other.languages = new[] { "en", "de" };
+		other.startingLanguage = "de";
+		Assert.Equal("de", other.currentLanguage);
+		Assert.Equal("Die Gruppe ist voll.", CraftyLocalization.Loca("chartext_maxpartysize"));
+		Object.Destroy(other.gameObject);
 	}
 
 	[Fact]
@@ -111,6 +134,34 @@ public class StartTests
 		Assert.Equal(2, GlobalSettings.tipsGemischtMax);
 		Assert.True(GlobalSettings.town.towninfo["Thorwal"].hastheft);
 		Assert.False(GlobalSettings.town.towninfo["Prem"].hastheft);
+		var theft = new GlobalSettings.TownSettings.Defaults(Xml("<default><hastheft>true</hastheft></default>"));
+		Assert.True(new GlobalSettings.TownSettings.Town(Xml("<town id=\"Kord\"/>"), theft).hastheft);
+	}
+
+	static System.Xml.XmlNode Xml(string text)
+	{
+		var doc = new System.Xml.XmlDocument();
+		doc.LoadXml(text);
+		return doc.DocumentElement;
+	}
+
+	[Fact]
+	public void DataReadersFallBackToTheDefaultAndKeepEveryMod()
+	{
+		var n = Xml("<n a=\"x\" f=\"1,5x\"><i>x</i><l></l><f>y</f></n>");
+		Assert.Equal(7, XmlTools.tryGetAttributeInt(n.Attributes["a"], 7));
+		Assert.Equal(2.5f, XmlTools.tryGetAttributeFloat(n.Attributes["f"], 2.5f));
+		Assert.Equal(-99, XmlTools.tryGetChildInt(n, "i", -99));
+		Assert.Equal(5L, XmlTools.tryGetChildLong(n, "l", 5));
+		Assert.Equal(1.5f, XmlTools.tryGetChildFloat(n, "f", 1.5f));
+		Assert.Equal(3, XmlTools.tryGetInnertextInt(n.SelectSingleNode("i"), 3));
+		Assert.Equal(0.5f, XmlTools.tryGetInnertextFloat(n.SelectSingleNode("f"), 0.5f));
+
+		var rd = System.Xml.XmlReader.Create(new StringReader(
+			"<effect intname=\"mut\"><type>blessing</type><mod key=\"MU\">2</mod><mod key=\"KK\">1</mod><mod key=\"GE\">3</mod></effect>"));
+		rd.MoveToContent();
+		var eff = new GenericEffect(rd);
+		Assert.Equal(new[] { "GE", "KK", "MU" }, new SortedSet<string>(eff.mods.Keys));
 	}
 
 	[Fact]
@@ -149,5 +200,9 @@ public class StartTests
 		Assert.Contains("diff : Hunger", dump);
 		Assert.Contains("= False", dump);
 		Assert.Contains("diff : Thirst", DebugTools.DebugDumper.DumpList(d, "diff")[7]);
+		Assert.Empty(DebugTools.DebugDumper.DumpList(new List<int>(), "none"));
+		var pc = Heroes.New("viking");
+		pc.addDurableEffect("betrunken");
+		Assert.Contains("hero : durableEffect : [0] : intname", DebugTools.DebugDumper.Dump(pc, "hero"));
 	}
 }

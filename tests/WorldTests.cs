@@ -49,6 +49,26 @@ public class WorldTests
 		Assert.Equal("tavern_3", town.bld[new Vector2(10, 12)].trigger);
 		Assert.Equal("barrel", town.prop[new Vector2(11, 13)]);
 		Assert.Equal("var townentered = 1;", town.script);
+		string plain = Path.Combine(Path.GetTempPath(), "town_plain.xml");
+		File.WriteAllText(plain, "<town intname=\"Kord\">\n  <buildings></buildings>\n  <script></script>\n" +
+			"  <props>\n    <prop x=\"2.5\" y=\"3\" type=\"well\"/>\n  </props>\n</town>");
+		var kord = new Towndefinition();
+		var culture = System.Globalization.CultureInfo.CurrentCulture;
+		System.Globalization.CultureInfo.CurrentCulture = CraftyLocalization.cultureinfo;
+		try
+		{
+			kord.load(plain);
+			var rd = System.Xml.XmlReader.Create(new StringReader("<building type=\"well\" x=\"1.5\" y=\"2\"/>"));
+			rd.MoveToContent();
+			Assert.Equal(new Vector2(1.5f, 2), new Building(rd).loc);
+		}
+		finally
+		{
+			System.Globalization.CultureInfo.CurrentCulture = culture;
+			File.Delete(plain);
+		}
+		Assert.Empty(kord.bld);
+		Assert.Equal("well", kord.prop[new Vector2(2.5f, 3)]);
 
 		var cp = Game.NewGame();
 		var state = cp.getBuildingState("Thorwal", "tavern_3");
@@ -128,6 +148,9 @@ public class WorldTests
 		cp.setQuestState("q_letter", 3);
 		Assert.Empty(cp.getTownsOfInterest());
 		Assert.True(cp.getQuest("q_letter").completed);
+		cp.setQuestState("q_wolves", 1);
+		Assert.False(cp.getQuest("q_wolves").completed);
+		Assert.Equal(new[] { "Prem" }, cp.getTownsOfInterest());
 
 		Assert.False(cp.tipKnown("tipsgemischt_1"));
 		cp.addTip(1, "tipsgemischt");
@@ -173,6 +196,47 @@ public class WorldTests
 		repair.execute(cp, gs);
 		Assert.False(hero.inventory["weapon"].isBroken);
 		Assert.Equal(0, gs.val);
+
+		WonderDefinition.repo["Phex"] = new System.Collections.Generic.List<WonderDefinition> { Wonder("<wonder id=\"8\"/>") };
+		try
+		{
+			Assert.Equal(2, WonderDefinition.byGodAndState("Phex", 0, cp.ap, 1f).Count(w => w.type == "none"));
+		}
+		finally
+		{
+			WonderDefinition.repo.Remove("Phex");
+		}
+
+		foreach (var pc in cp.ap.character)
+			foreach (var it in pc.inventory.Values.Where(i => i != null && i.baseitem is WeaponDefinition))
+				it.isMagical = true;
+		hero.inventory["weapon"] = new Item(3);
+		Assert.False(WonderDefinition.repo["Rondra"].Single(w => w.type == "magicweapon").checkPossible(cp.ap));
+
+		var cure = Wonder("<wonder id=\"91\" unique=\"true\" affectall=\"false\"><type>healsickness</type></wonder>");
+		hero.addDurableEffect("wundfieber_infection");
+		hero.addUniqueWonder(91);
+		Assert.False(cure.checkPossible(cp.ap));
+
+		var a = cp.ap.character[1] = Heroes.New("magician", "A");
+		var b = cp.ap.character[2] = Heroes.New("magician", "B");
+		int analues = b.magicskills["analues"].val;
+		a.addUniqueWonder(90);
+		var analysis = Wonder("<wonder id=\"90\" unique=\"true\" affectall=\"false\"><type>addanalys</type><modifier>2</modifier></wonder>");
+		Assert.True(analysis.checkPossible(cp.ap));
+		int seed = 0;
+		for (Random.seed = seed; Random.Range(0, 2) != 0 || Random.Range(0, 6) < 3; Random.seed = ++seed) { }
+		Random.seed = seed;
+		analysis.execute(cp, gs);
+		Assert.Equal(analues + 2, b.magicskills["analues"].val);
+		Assert.False(analysis.checkPossible(cp.ap));
+	}
+
+	static WonderDefinition Wonder(string xml)
+	{
+		var doc = new System.Xml.XmlDocument();
+		doc.LoadXml(xml);
+		return new WonderDefinition(doc.DocumentElement);
 	}
 
 	[Fact]

@@ -201,7 +201,8 @@ public class CraftyLocalization : MonoBehaviour
             if (mLanguage != value)
             {
                 globalChosenLanguage = value;
-                startingLanguage = value;
+                if (!string.IsNullOrEmpty(value))
+                    startingLanguage = value;
 
                 // Only languages listed in the languages array are loaded; any other value,
                 // including empty, clears all texts and forgets the saved choice.
@@ -334,7 +335,7 @@ public class CraftyLocalization : MonoBehaviour
             string s = string.Format("CraftyLocalization: Error formatting String {0} ('{1}') with format list:", key, tx);
             for (int j = 0; j < list.Length; j++)
             {
-                s += "\n" + j + ": " + list[j].ToString();
+                s += "\n" + j + ": " + list[j];
             }
             Debug.LogWarning(s);
             return tx;

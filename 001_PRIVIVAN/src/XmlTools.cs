@@ -30,6 +30,7 @@ using UnityEngine;
                 int retvalue = defaultvalue;
 
                 if(!int.TryParse(returnvalue,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + ": Not a valid number " + returnvalue);
 
@@ -54,6 +55,7 @@ using UnityEngine;
 
                 float retvalue = defaultvalue;
                 if(!float.TryParse(returnvalue,style,provider,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + ": Not a valid float number " + returnvalue);
 
@@ -81,6 +83,7 @@ using UnityEngine;
                 int retvalue = defaultvalue;
 
                 if(!int.TryParse(returnvalue,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + "/" + name + ": Not a valid number " + returnvalue);
                 }
@@ -103,6 +106,7 @@ using UnityEngine;
                 long retvalue = defaultvalue;
 
                 if(!long.TryParse(returnvalue,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + "/" + name + ": Not a valid number " + returnvalue);
                 }
@@ -121,6 +125,7 @@ public static float tryGetChildFloat(XmlNode x, string name, float defaultvalue 
                     return defaultvalue;
                 float retvalue = defaultvalue;
                 if(!float.TryParse(child.InnerText,style,provider,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + "/" + name + ": Not a valid number " + child.InnerText);
                 }
@@ -138,6 +143,7 @@ public static float tryGetChildFloat(XmlNode x, string name, float defaultvalue 
 
                 int retvalue = defaultvalue;
                 if(!int.TryParse(x.InnerText,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + " innertext: Not a valid int " + x.InnerText);
                 }
@@ -154,6 +160,7 @@ public static float tryGetInnertextFloat(XmlNode x, float defaultvalue = 0f, boo
 
                 float retvalue = defaultvalue;
                 if(!float.TryParse(x.InnerText,style,provider,out retvalue)) {
+                    retvalue = defaultvalue;
                     if(dolog)
                         Debug.LogWarning("Error reading " + x.Name + " innertext: Not a valid float " + x.InnerText);
                 }

@@ -75,7 +75,8 @@ namespace DebugTools {
 		private static Dictionary<string, string> Enumerate(object o, string baseName) {
 			RecursionCount++;
 
-			// Past five nested levels an attached debugger is paused, and the dump itself goes on.
+			// Past five nested levels an attached debugger is paused, and the object is dumped as
+			// one ToString line, so a back reference ends there.
 			if (RecursionCount > 5) {
 				System.Diagnostics.Debugger.Break();
 			}
@@ -89,7 +90,7 @@ namespace DebugTools {
 			if (CheckForcedEnumerable(o.GetType()) || (classAttr != null && classAttr.IsEnumerable)) {
 				ProcessEnumerable(members, o, baseName);
 
-			} else if (classAttr != null && classAttr.ForceUseToString) {
+			} else if ((classAttr != null && classAttr.ForceUseToString) || RecursionCount > 5) {
 				members.Add(baseName, o.ToString());
 
 			} else {
@@ -239,7 +240,7 @@ namespace DebugTools {
 			RecursionCount = 0;
 			Dictionary<string, string> members = Enumerate(o, baseName);
 			// Pads every key to the longest length plus one so the '=' signs line up.
-			int maxLength = members.Keys.Select(x => x.Length).Max();
+			int maxLength = members.Keys.Select(x => x.Length).DefaultIfEmpty().Max();
 			return members.Select(x => string.Format("{0} = {1}", x.Key.PadRight(maxLength + 1), x.Value)).ToList();
 		}
 

@@ -30,9 +30,10 @@ namespace PRIVIVAN
 				{
 					string filePath = XmlTools.tryGetChild(assetNode, "path");
 					string assetTypeString = XmlTools.tryGetChild(assetNode, "type");
-					// Enum.Parse throws on a missing or unknown type, even for entries that would
-					// be skipped for an empty path.
-					AssetType type = (AssetType)System.Enum.Parse(typeof(AssetType), assetTypeString);
+					// A missing or unknown type leaves the default type instead of aborting the
+					// whole bundle.
+					AssetType type;
+					System.Enum.TryParse(assetTypeString, out type);
 					if (!string.IsNullOrEmpty(filePath))
 					{
 						Assets.Add(new AssetBundleItem()
@@ -60,10 +61,10 @@ namespace PRIVIVAN
 			public bool ContainsAsset(string assetName, AssetType assetType)
 			{
 				// assetType is ignored; only a suffix match on the path, with or without its
-				// extension, is checked.
+				// extension, is checked, starting at a folder boundary.
 				return Assets.Exists(item =>
 				                     {
-					return item.RelativeFilePathWithoutExtension.EndsWith(assetName) || item.RelativeFilePath.EndsWith(assetName);
+					return ("/" + item.RelativeFilePathWithoutExtension).EndsWith("/" + assetName) || ("/" + item.RelativeFilePath).EndsWith("/" + assetName);
 				});
 			}
 

@@ -85,7 +85,7 @@ namespace PRIVIVAN
 			public List<FightMonster> monster;
 			public FightEscape[] escape;
 			public ItemSet loot;
-			protected List<String> arena;
+			protected List<String> arena = new List<String>();
 			public String script;
             public int levelfrom;
             public int levelto;

@@ -51,8 +51,9 @@ namespace PRIVIVAN
 							if(reader.Name == "buildings")
 							{
 								reader.ReadStartElement("buildings");
-								// Whitespace and comments before the first building are skipped.
-								while (reader.NodeType != XmlNodeType.Element) 
+								// Whitespace and comments before the first building, or up to the end tag
+								// of an empty buildings element, are skipped.
+								while (reader.NodeType != XmlNodeType.Element && reader.NodeType != XmlNodeType.EndElement) 
 								{
 									UnityEngine.Debug.Log("Buildings Skipping " + reader.Name + " (Type " + reader.NodeType + ")");
 									reader.Read();
@@ -77,8 +78,8 @@ namespace PRIVIVAN
 							if(reader.Name == "script")
 							{
 								// The script text must be text or CDATA; the reader is advanced up
-								// to that node first.
-								while (reader.NodeType != XmlNodeType.CDATA && reader.NodeType != XmlNodeType.Text) 
+								// to that node first, or to the end tag of an empty script.
+								while (reader.NodeType != XmlNodeType.CDATA && reader.NodeType != XmlNodeType.Text && reader.NodeType != XmlNodeType.EndElement) 
 								{
 									UnityEngine.Debug.Log("Skript Skipping " + reader.Name + " (Type "+ reader.NodeType +")");
 									reader.Read();
@@ -95,8 +96,8 @@ namespace PRIVIVAN
 									if(reader.Name == "prop")
 									{
 										UnityEngine.Vector2 t = new UnityEngine.Vector2();
-										t.x = (float)System.Convert.ToDouble(reader.GetAttribute("x"));
-										t.y = (float)System.Convert.ToDouble(reader.GetAttribute("y"));
+										t.x = (float)System.Convert.ToDouble(reader.GetAttribute("x"), System.Globalization.CultureInfo.InvariantCulture);
+										t.y = (float)System.Convert.ToDouble(reader.GetAttribute("y"), System.Globalization.CultureInfo.InvariantCulture);
 										this.prop.Add(t,reader.GetAttribute("type"));
 									}
 									else if (reader.NodeType == XmlNodeType.EndElement)

@@ -611,10 +611,10 @@ namespace PRIVIVAN.Model
 				// win, and on a tie the shorter walk wins. With maxdist 5, a tile at dist 4 seeing
 				// 2 targets beats one at dist 2 seeing 1, and both beat one at dist 7.
 				tgtl.Sort(delegate(targetDist a, targetDist b) {
-					if (a.dist > maxdist) {
+					if (a.dist > maxdist && b.dist <= maxdist) {
 						return 1;
 					}
-					if (b.dist > maxdist) {
+					if (b.dist > maxdist && a.dist <= maxdist) {
 						return -1;
 					}
 					if (a.targetid == b.targetid) {
@@ -724,18 +724,18 @@ namespace PRIVIVAN.Model
 								thinkLog(string.Format("  Possible Spell {0} has a base cost of {1}AE, but cAE only is {2}", spell, cae, lae), false);
 								continue;
 							}
-							// On the first pass the character skips every spell while it already
+							// On the first pass every spell is skipped for a target that already
 							// carries a possession or badspell effect; the second pass drops this
 							// check.
 							if (firstRun) {
 								// some spells should only be cast once, like 
 								// - oppPossession or possessioncontroll
-								if (who.chara.hasDurableEffectOfType(DurableEffectBase.Type.possession)) {
+								if (opp.chara.hasDurableEffectOfType(DurableEffectBase.Type.possession)) {
 									thinkLog("  Target already has a possession effect, skipping for now", false);
 									continue;
 								}
 								// - oppBanFrage or oppBanGardi
-								if (who.chara.hasDurableEffectOfType(DurableEffectBase.Type.badspell)) {
+								if (opp.chara.hasDurableEffectOfType(DurableEffectBase.Type.badspell)) {
 									thinkLog("  Target already has a badspell effect, skipping for now", false);
 									continue;
 								}
@@ -765,8 +765,10 @@ namespace PRIVIVAN.Model
 						found = true;
 					}
 				}
-				// this has to be cleared in any case
-				excludedRangedTarget.Clear();
+				// cleared unless a target was found, so the LOS search after this still skips the
+				// excluded targets and returns the one the spell was chosen for
+				if (!found)
+					excludedRangedTarget.Clear();
 				// if only unique effect spells were viable and we found no target, we should iterate again with the second run
 				if (!found && firstRun) {
 					firstRun = false;

@@ -108,10 +108,12 @@ namespace PRIVIVAN.Model {
 			UnityEngine.Debug.LogWarning(list);
 
 			int lvlsum = 0;
+			int lvlcount = 0;
 			foreach (PlayerCharacter pc in pcs) {
 				// Characters who cannot act only join when they carry the spectator effect.
 				if (pc.canAct || pc.hasDurableEffect("endbattle_spectator")) {
 					lvlsum += pc.EffectiveLevel;
+					lvlcount++;
 					pc.escaped = false;
 					BattleCharacter bc = new BattleCharacter(pc);
 					bc.OnWeaponBroken += OnWeaponBrokenCallback;
@@ -124,10 +126,8 @@ namespace PRIVIVAN.Model {
 					chars.Add(bc);
 				}
 			}
-			// Divides by all passed characters, including those skipped above, so characters who
-			// cannot act lower the average. An empty list divides 0 by 0 in float; the NaN result
-			// is then rounded to an int.
-			avgPartyLevel = Mathf.RoundToInt(lvlsum * 1.0f / pcs.Count);
+			// Divides by the characters who joined; with none the average is 0.
+			avgPartyLevel = Mathf.RoundToInt(lvlsum * 1.0f / Mathf.Max(1, lvlcount));
 		}
 		/* randomly pick start position from list and create battle character from non player character
 		* Roll iniative again!
@@ -666,11 +666,11 @@ namespace PRIVIVAN.Model {
 		 */
 		public void killemall(bool npc = true) {
 			foreach (BattleCharacter bchar in chars) {
-				// handleNPCDeath runs on every NPC, even when only PCs are targeted, so calling
-				// this for PCs also counts all NPCs as dead and awards their XP.
+				// handleNPCDeath runs only on NPCs of a targeted side that are not dead yet, so
+				// their XP is awarded once.
 				if (bchar.isnpc & npc || (!bchar.isnpc && !npc))
 					bchar.chara.dealDamage("killemall", 1000, Damagetype.mental, true);
-				if (bchar.isnpc) {
+				if (bchar.isnpc && npc && !bchar.IsDead) {
 					handleNPCDeath(bchar);
 				}
 			}

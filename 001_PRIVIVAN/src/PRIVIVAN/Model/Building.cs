@@ -34,10 +34,10 @@ namespace PRIVIVAN.Model {
                 // Convert turns a missing attribute into 0, but a malformed number throws.
                 this.door = Convert.ToInt32(rd.GetAttribute("door"));
                 this.loc = new Vector2();
-                // Parsing uses the current culture, so the decimal separator depends on the
-                // system's locale.
-                this.loc.x = (float)Convert.ToDouble(rd.GetAttribute("x"));
-                this.loc.y = (float)Convert.ToDouble(rd.GetAttribute("y"));
+                // Parsing uses the invariant culture, so the data's '.' is the decimal separator
+                // whatever the system's locale.
+                this.loc.x = (float)Convert.ToDouble(rd.GetAttribute("x"), System.Globalization.CultureInfo.InvariantCulture);
+                this.loc.y = (float)Convert.ToDouble(rd.GetAttribute("y"), System.Globalization.CultureInfo.InvariantCulture);
                 this.logo = Convert.ToInt32(rd.GetAttribute("logo"));
                 this.langid = Convert.ToInt32(rd.GetAttribute("langid"));
             }

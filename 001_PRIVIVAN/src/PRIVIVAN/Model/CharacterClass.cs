@@ -258,20 +258,21 @@ namespace PRIVIVAN.Model
                 if ((n = x.SelectSingleNode("schools")) != null)
                 {
                     schooltext = XmlTools.tryGetChild(n, "choicetext", schooltext);
+                    // A class whose base data had no schools block gets its dictionary here.
+                    if (schools == null) schools = new Dictionary<int, string>();
                     foreach (XmlNode xn in n.SelectNodes("school"))
                     {
                         int schid = XmlTools.tryGetAttributeInt(xn.Attributes["id"], 0);
                         // The indexer adds or overwrites, unlike the constructor, which keeps the
-                        // first entry for an id. If the base data had hasschool without a schools
-                        // block, schools is still null here and this throws.
+                        // first entry for an id.
                         schools[schid] = xn.InnerText;
                     }
                 }
             }
             canUsePoison = XmlTools.tryGetChild(x, "canusepoison", canUsePoison ? "true" : "") == "true";
             n = x.SelectSingleNode("magic");
-            // A mod can turn magic on but never off. If magic is turned on for a class that had
-            // none, startspell is still null, so the spell merge below throws.
+            // A mod can turn magic on but never off. A class that had no magic gets its spell
+            // dictionaries in the spell merge below.
             candomagic = (n != null) || candomagic;
             if (candomagic && n != null)
             {
@@ -340,6 +341,8 @@ namespace PRIVIVAN.Model
             // support both, magic users with schools and without
             if (candomagic && n != null)
             {
+                if (startspell == null) startspell = new Dictionary<string, int>(35);
+                if (hasschool && startspellschool == null) startspellschool = new Dictionary<string, int>(35);
                 nl = n.SelectNodes("startspell/spell");
                 foreach (XmlNode xn in nl)
                 {

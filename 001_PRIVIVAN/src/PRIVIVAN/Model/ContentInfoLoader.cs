@@ -203,10 +203,9 @@ namespace PRIVIVAN.Model {
 			foreach(ContentInfo contentInfo in contentInfos) {
 				string dataPath = GlobalSettings.GetDataPath(contentInfo.ContentType);
 				foreach(string file in contentInfo.SingleFile) {
-					// This is a suffix match, not an equality test, so a filename that ends
-					// another listed path also matches it. For example, "map.xml" matches
-					// "data/worldmap.xml".
-					if(file.EndsWith(filename))
+					// The listed path matches when it is filename or ends in "/" + filename. For
+					// example, "map.xml" matches "data/map.xml" but not "data/worldmap.xml".
+					if(("/" + file).EndsWith("/" + filename))
 						return dataPath + contentInfo.ContentFolder + "/" + file;
 				}
 			}

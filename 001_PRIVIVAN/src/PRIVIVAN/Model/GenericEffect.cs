@@ -21,23 +21,26 @@ namespace PRIVIVAN.Model {
 			if (rd.Name == "effect") {
 				intname = (string)rd.GetAttribute("intname");
 				langid = (string)rd.GetAttribute("langid");
-				// Convert.ToInt32 returns 0 when the attribute is missing, but it throws on a
+				// Convert.ToSingle returns 0 when the attribute is missing, but it throws on a
 				// non-numeric value.
-				duration = Convert.ToInt32(rd.GetAttribute("duration"));
+				duration = Convert.ToSingle(rd.GetAttribute("duration"), System.Globalization.CultureInfo.InvariantCulture);
 				followup = (string)rd.GetAttribute("followup");
 			  isBattleEffect = (rd.GetAttribute("battle") == "true");
 				rd.ReadStartElement("effect");
 				mods = new SerializableStringDictionary<int>();
 				// The first child is checked by name, so a non-mod first child is skipped and the
-				// loop then jumps to the next mod sibling.
+				// loop then jumps to the next mod sibling. Reading a mod's value leaves the reader on
+				// the node after it, which may already be the next mod.
 				do {
 					if (rd.Name == "mod") {
 						string key = (string)rd.GetAttribute("key");
-						if (key != "")
+						if (!string.IsNullOrEmpty(key))
 							mods[key] = rd.ReadElementContentAsInt();
+						else
+							rd.Skip();
 					}
 				}
-				while (rd.ReadToNextSibling("mod"));
+				while (rd.MoveToContent() != XmlNodeType.EndElement && (rd.Name == "mod" || rd.ReadToNextSibling("mod")));
 				rd.ReadEndElement();
 			}
 		}

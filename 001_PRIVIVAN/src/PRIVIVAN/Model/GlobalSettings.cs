@@ -1991,7 +1991,7 @@ namespace PRIVIVAN.Model
           maxtipid = XmlTools.tryGetChildInt(x, "maxtipid", 0);
           // A town element overrides the default. The default's value is turned into text so it
           // can pass through the same string fallback.
-          hastheft = XmlTools.tryGetChild(x, "hastheft", d.hastheft.ToString(), true) == "true";
+          hastheft = XmlTools.tryGetChild(x, "hastheft", d.hastheft ? "true" : "false", true) == "true";
           randomEventInterval = new Dice(XmlTools.tryGetChild(x, "randomeventinterval", d.randomEventInterval.ToString(), true));
           randomEventProb = new Dice(XmlTools.tryGetChild(x, "randomeventprob", d.randomEventProb.ToString(), true));
           openingHours = new Dictionary<string, OpeningHourIds>();

@@ -438,6 +438,7 @@ namespace PRIVIVAN.Model
 			level = copyfrom.level;
 			varusestype = copyfrom.varusestype;
 			_magical = copyfrom._magical;
+			_expire = copyfrom._expire;
 		}
 
 		public override string ToString ()

@@ -440,9 +440,8 @@ namespace PRIVIVAN.Model
                 {
                     string assetname = KGFUtility.RemoveFileExtension(KGFUtility.GetFileNameFromFilePath(_charpic));
                     charpicTex = ab.Load(assetname) as Texture2D;
+                    ab.Unload(false);
                 }
-
-                ab.Unload(false);
             }
 
             if (charpicTex == null)
@@ -905,7 +904,7 @@ namespace PRIVIVAN.Model
 					return t.count;
 				}
 			}
-			return t.count;
+			return t == null ? 0 : t.count;
 		}
 		
 		/// <summary>
@@ -2264,7 +2263,7 @@ namespace PRIVIVAN.Model
             }
             try
             {
-                StreamWriter writer = new StreamWriter(path);
+                using StreamWriter writer = new StreamWriter(path);
                 // doSave must run before serializing, so that the durable effects are written.
                 doSave();
                 new XmlSerializer(typeof(PlayerCharacter)).Serialize(writer, this);

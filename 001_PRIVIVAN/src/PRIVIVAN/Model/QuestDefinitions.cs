@@ -243,7 +243,7 @@ namespace PRIVIVAN.Model {
         /// </summary>
         public bool completed
         {
-            get { return started && (cstep >= steps.Count || steps[cstep - 1].endstate); }
+            get { return started && (cstep > steps.Count || steps[cstep - 1].endstate); }
         }
 
 		public QuestStep currentstep

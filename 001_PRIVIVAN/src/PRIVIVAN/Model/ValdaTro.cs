@@ -117,7 +117,7 @@ namespace PRIVIVAN.Model {
 			}
 			
 			// if there are other more interesting wonders, remove the "none" ones, if more then 1
-			if (numbasic>1) {
+			if (numbasic>1 && result.Count>numbasic) {
 				i=0;
 				while (i<result.Count) {
 					WonderDefinition wd = result[i];
@@ -171,15 +171,15 @@ namespace PRIVIVAN.Model {
 			}
 			
 			if (type =="magicweapon") {
-				// Unlike createMagicWeapon, this check does not exclude ranged and thrown weapon
-				// skills, so it can pass when execute finds no candidate.
+				// Like createMagicWeapon, this check excludes ranged and thrown weapon skills.
 				foreach (PlayerCharacter pc in pp.character) {
 					if (unique && pc.hadUniqueWonder(id)) {
 						continue;
 					}
 					
 					foreach (Item i in pc.inventory.Values) {
-						if (i != null && i.slot == Item.EquipType.weapon && !i.isMagical && !i.isBroken) {
+						if (i != null && i.slot == Item.EquipType.weapon && !i.isMagical && !i.isBroken
+						    && i.baseitem is WeaponDefinition w && w.skill != "schusswaffen" && w.skill != "wurfwaffen") {
 							return true;
 						}
 					}
@@ -189,7 +189,7 @@ namespace PRIVIVAN.Model {
 			
 			if (type == "addanalys") {
 				foreach (PlayerCharacter pc in pp.character) {
-					if (pc.canDoMagic) {
+					if (pc.canDoMagic && !(unique && pc.hadUniqueWonder(id))) {
 						return true;
 					}
 				}
@@ -207,6 +207,9 @@ namespace PRIVIVAN.Model {
 			
 			if (type == "healsickness") {
 				foreach (PlayerCharacter pc in pp.character) {
+					if (unique && pc.hadUniqueWonder(id)) {
+						continue;
+					}
 					foreach (DurableEffect de in pc.durableEffect) {
 						if (de.type == DurableEffectBase.Type.sickness) {
 							return true;
@@ -382,9 +385,8 @@ namespace PRIVIVAN.Model {
 				foreach(var pc in p.character) {
 					if (!unique || !pc.hadUniqueWonder(id)) {
 						pc.attribs[detail].val += modifier;
-						// Unlike the single-target path, this records the wonder even when unique
-						// is false.
-						pc.addUniqueWonder(id);
+						if (unique)
+							pc.addUniqueWonder(id);
 					}
 				}
 				return loctext;
@@ -543,12 +545,12 @@ namespace PRIVIVAN.Model {
 					}
 				}
 				PlayerCharacter chosenone;
-				// Rerolls below draw from the whole party, not only from spellcasters, so a
-				// non-caster can be chosen.
+				// Rerolls draw from the spellcasters too; checkPossible has found one who may
+				// still receive the wonder.
 				chosenone = mades[UnityEngine.Random.Range(0,mades.Count)];
 				
 				while (unique && chosenone.hadUniqueWonder(id))
-					chosenone = p.character[UnityEngine.Random.Range(0, p.character.Count)];
+					chosenone = mades[UnityEngine.Random.Range(0, mades.Count)];
 				
 				if (unique)
 					chosenone.addUniqueWonder(id);
@@ -879,11 +881,11 @@ namespace PRIVIVAN.Model {
 				var fn = "user_"+System.IO.Path.GetFileName(path);
 				bool undefined = false;
 				// A name holding neither "_m" nor "_w" is registered for both genders. The test
-				// applies to the whole name, so any "_m" or "_w" in it counts.
-				if (!fn.Contains("_m") && !fn.Contains("_w"))
+				// applies to the file name after the "user_" prefix, so any "_m" or "_w" in it counts.
+				if (fn.IndexOf("_m", 5, StringComparison.Ordinal) < 0 && fn.IndexOf("_w", 5, StringComparison.Ordinal) < 0)
 					undefined = true;
 				
-				var t = undefined ? loaderw : (fn.Contains("_m") ? loaderm : loaderw);
+				var t = undefined ? loaderw : (fn.IndexOf("_m", 5, StringComparison.Ordinal) >= 0 ? loaderm : loaderw);
 				try {
 					byte[] bytes = System.IO.File.ReadAllBytes(path);
 					loaded++;

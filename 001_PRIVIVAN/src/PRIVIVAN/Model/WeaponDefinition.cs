@@ -75,9 +75,10 @@ namespace PRIVIVAN.Model
         {
             int kkdmg = 0;
             // One point at kkfrom, plus one more for every full kkevery above it. Example: kkfrom
-            // 14, kkevery 3, kk 19 gives 1 + 5/3 = 2. A kkfrom of 0 turns the bonus off.
+            // 14, kkevery 3, kk 19 gives 1 + 5/3 = 2. A kkfrom of 0 turns the bonus off; a
+            // kkevery of 0 leaves the one point at kkfrom.
             if (_kkfrom > 0 && kk >= _kkfrom)
-                kkdmg = 1 + (kk - _kkfrom) / _kkevery;
+                kkdmg = 1 + (_kkevery > 0 ? (kk - _kkfrom) / _kkevery : 0);
             return kkdmg;
         }
     }
