@@ -295,7 +295,7 @@ public class CraftyLocalization : MonoBehaviour
 
         // Notifies components on this GameObject that define UIRootLocalize so they can refresh
         // their texts.
-        SendMessage("UIRootLocalize", this as CraftyLocalization);
+        SendMessage("UIRootLocalize", this);
 
     }
     /// <summary>

@@ -56,9 +56,9 @@ namespace PRIVIVAN
 				{
 					// The XML y coordinate goes into the Vector3's z component, and the floor goes
 					// into y.
-					this.escapeto = new UnityEngine.Vector3((float)XmlTools.tryGetAttributeInt(edata.Attributes["x"],0),
-															(float)XmlTools.tryGetAttributeInt(edata.Attributes["floor"],0),
-															(float)XmlTools.tryGetAttributeInt(edata.Attributes["y"],0));
+					this.escapeto = new UnityEngine.Vector3(XmlTools.tryGetAttributeInt(edata.Attributes["x"],0),
+															XmlTools.tryGetAttributeInt(edata.Attributes["floor"],0),
+															XmlTools.tryGetAttributeInt(edata.Attributes["y"],0));
 					this.lookdir = XmlTools.tryGetAttributeInt(edata.Attributes["lookdir"],0);
 				}
 				else

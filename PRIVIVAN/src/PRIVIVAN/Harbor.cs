@@ -50,7 +50,7 @@ namespace PRIVIVAN
 					// The price is rounded to a multiple of 10. For example, 4 characters × 2 per
 					// mile × 50 miles × 1.03 gives 412, stored as 410.
 					bs.val2 = UnityEngine.Mathf.RoundToInt(preis * this.settings.randompricemult/10.0f) * 10;
-					float dauer = (((float)route.distance) * 1.0f/ship.basespeed) * 1.0f; // 1 Tage auf der Seebasiskarte; Distanz in Seemeilen
+					float dauer = (route.distance * 1.0f/ship.basespeed) * 1.0f; // 1 Tage auf der Seebasiskarte; Distanz in Seemeilen
 					// val3 is the duration in days; getShipTime converts it to hours.
 					bs.val3 = dauer / this.settings.randomspeedmult;
 					UnityEngine.Debug.Log("Journey distance: " + route.distance + ", base speed " + ship.basespeed + ", baseduration: " + dauer +  ", final duration (in Days)" + bs.val3);

@@ -19,12 +19,12 @@ namespace PRIVIVAN.Model {
 		/// </summary>
 		public GenericEffect(XmlReader rd) {
 			if (rd.Name == "effect") {
-				intname = (string)rd.GetAttribute("intname");
-				langid = (string)rd.GetAttribute("langid");
+				intname = rd.GetAttribute("intname");
+				langid = rd.GetAttribute("langid");
 				// Convert.ToSingle returns 0 when the attribute is missing, but it throws on a
 				// non-numeric value.
 				duration = Convert.ToSingle(rd.GetAttribute("duration"), System.Globalization.CultureInfo.InvariantCulture);
-				followup = (string)rd.GetAttribute("followup");
+				followup = rd.GetAttribute("followup");
 			  isBattleEffect = (rd.GetAttribute("battle") == "true");
 				rd.ReadStartElement("effect");
 				mods = new SerializableStringDictionary<int>();
@@ -33,7 +33,7 @@ namespace PRIVIVAN.Model {
 				// the node after it, which may already be the next mod.
 				do {
 					if (rd.Name == "mod") {
-						string key = (string)rd.GetAttribute("key");
+						string key = rd.GetAttribute("key");
 						if (!string.IsNullOrEmpty(key))
 							mods[key] = rd.ReadElementContentAsInt();
 						else

@@ -2143,13 +2143,13 @@ namespace PRIVIVAN.Model
         public void modifyThirst(float mod)
         {
             float oThirst = attribs["thirst"].floatval;
-            attribs["thirst"].floatval = Mathf.Clamp(oThirst + mod, 0f, (float)GlobalSettings.charset.maxThirst);
+            attribs["thirst"].floatval = Mathf.Clamp(oThirst + mod, 0f, GlobalSettings.charset.maxThirst);
             applyHungerAndThirst(0);
         }
         public void modifyHunger(float mod)
         {
             float oHunger = attribs["hunger"].floatval;
-            attribs["hunger"].floatval = Mathf.Clamp(oHunger + mod, 0f, (float)GlobalSettings.charset.maxHunger);
+            attribs["hunger"].floatval = Mathf.Clamp(oHunger + mod, 0f, GlobalSettings.charset.maxHunger);
             applyHungerAndThirst(0);
         }
         private enum whichHS

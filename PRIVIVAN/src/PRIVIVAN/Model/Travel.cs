@@ -738,9 +738,9 @@ namespace PRIVIVAN.Model
 				return tempDay;
 			float lt;
 			if (timefraction < PRIVIVANTime.oneHour * 10f) {
-				lt = Mathf.Lerp ((float)tempNight, (float)tempDay, (timefraction - 2f * PRIVIVANTime.oneHour) / (8f * PRIVIVANTime.oneHour));
+				lt = Mathf.Lerp (tempNight, tempDay, (timefraction - 2f * PRIVIVANTime.oneHour) / (8f * PRIVIVANTime.oneHour));
 			} else {
-				lt = Mathf.Lerp ((float)tempDay, (float)tempNight, (timefraction - 14f * PRIVIVANTime.oneHour) / (8f * PRIVIVANTime.oneHour));
+				lt = Mathf.Lerp (tempDay, tempNight, (timefraction - 14f * PRIVIVANTime.oneHour) / (8f * PRIVIVANTime.oneHour));
 			}
 			return Mathf.RoundToInt (lt);
 		}
