@@ -1105,7 +1105,7 @@ namespace PRIVIVAN.Model {
 			// Stops at the first tile off the board or not passable; that blocking tile is still
 			// added, and the target tile is always added when reached. The viewer's own tile
 			// starts the path.
-			Path<Tile> els = new Path<Tile>(board[viewer]);
+			Path<Tile> los = new Path<Tile>(board[viewer]);
 			int difx, dify, psx, psy, x, y, sx, sy, cycle, pdx, pdy, es, el;
 			Point curpos;
 			difx = target.X - viewer.X;
@@ -1157,20 +1157,20 @@ namespace PRIVIVAN.Model {
 				curpos = new Point(x, y);
 				// if we go with coordinates outside of our battle board, STOP
 				if (!board.ContainsKey(curpos))
-					return els;
+					return los;
 				// or if we reach the target
 				if (curpos.X == target.X && curpos.Y == target.Y) {
 					//target field always visible
-					els = els.AddStep(board[curpos], 1);
+					los = los.AddStep(board[curpos], 1);
 				} else if (board[curpos].Passable) { //continue path if field is not occupied
-					els = els.AddStep(board[curpos], 1);
+					los = los.AddStep(board[curpos], 1);
 				} else { // stop path otherwiese
 							// mark stoppint field as las visible field, has to be yellow (atleast)
-					els = els.AddStep(board[curpos], 1);
-					return els;
+					los = los.AddStep(board[curpos], 1);
+					return los;
 				}
 			}
-			return els;
+			return los;
 		}
 		public void postBattleHandling() {
 			Dice wearroll = GlobalSettings.battle.wearRoll;

@@ -214,8 +214,7 @@ namespace PRIVIVAN.Model {
 			get
 			{
 				// Example: MU 8, IN 8, GE 8 gives (16 + 8 + 8) / 5 = 6.4, rounded to 6, minus BE.
-				int ii = Mathf.RoundToInt ((attr ("MU")*2 + attr ("IN") + attr ("GE"))/5f) - attr ("BE");
-				return ii;
+				return Mathf.RoundToInt ((attr ("MU")*2 + attr ("IN") + attr ("GE"))/5f) - attr ("BE");
 			}
 		}
 
@@ -662,31 +661,31 @@ namespace PRIVIVAN.Model {
 					if (feuerbann == 0) {
 						int rs = this.attr ("RS");
 						// wir nehmen RS erstmal raus, das muss extra aufgezeigt werden.
-						int fafirestataf = Mathf.Max (0, finalamount - rs);
+						int firedamage = Mathf.Max (0, finalamount - rs);
 						// wie verhält sich das, wenn man einen magicshield hat und RS? wird er bemüht? haben wir auf "normal" eine Ausnahme gemacht?
-						if (fafirestataf > 0 && magicshield > 0) {
+						if (firedamage > 0 && magicshield > 0) {
 							// also ein anderen magicShield, Feuerschlder gelten natürlich
-							if (magicshield < fafirestataf) {
+							if (magicshield < firedamage) {
 								this.modifyEffect ("magicshield", -magicshield);
-								fafirestataf = Mathf.Max (0, fafirestataf - magicshield);
-								MCPIF.LogDiceroll (String.Format ("Player {0} receives {1} - {5}RS - {2}Magic Shield = {3} magical Damage because of {4}", shortname, finalamount, magicshield, fafirestataf, reason, rs), ConsoleLogType.damage);
+								firedamage = Mathf.Max (0, firedamage - magicshield);
+								MCPIF.LogDiceroll (String.Format ("Player {0} receives {1} - {5}RS - {2}Magic Shield = {3} magical Damage because of {4}", shortname, finalamount, magicshield, firedamage, reason, rs), ConsoleLogType.damage);
 							} else {
-								this.modifyEffect ("magicshield", -fafirestataf);
-								magicshield -= fafirestataf;
-								MCPIF.LogDiceroll (String.Format ("Player {0} negates {1} Damage ({4} - {5}RS) with his Magic Shield (Strength {2} remaining) because of {3}", shortname, fafirestataf, magicshield, reason, finalamount, rs), ConsoleLogType.magic);
-								fafirestataf = 0;
+								this.modifyEffect ("magicshield", -firedamage);
+								magicshield -= firedamage;
+								MCPIF.LogDiceroll (String.Format ("Player {0} negates {1} Damage ({4} - {5}RS) with his Magic Shield (Strength {2} remaining) because of {3}", shortname, firedamage, magicshield, reason, finalamount, rs), ConsoleLogType.magic);
+								firedamage = 0;
 							}
 						}
-						if (fafirestataf > 0) {
-							this.attribs ["cLE"].val -= fafirestataf;
+						if (firedamage > 0) {
+							this.attribs ["cLE"].val -= firedamage;
 							if (rs > 0)
-								MCPIF.LogDiceroll (String.Format ("Player {0} receives {1} - {2}RS = {3} fire Damage because of {4}", shortname, finalamount, rs, fafirestataf, reason), ConsoleLogType.damage);
+								MCPIF.LogDiceroll (String.Format ("Player {0} receives {1} - {2}RS = {3} fire Damage because of {4}", shortname, finalamount, rs, firedamage, reason), ConsoleLogType.damage);
 							else
 								MCPIF.LogDiceroll (String.Format ("{0} receives {1} {2} Damage because of {3}", shortname, finalamount, tp.ToString (), reason), ConsoleLogType.damage);
 						}
 						else if (magicshield == 0)
-							MCPIF.LogDiceroll (String.Format ("Player {0} receives {1} - {2}RS = {3} fire Damage because of {4}", shortname, finalamount, rs, fafirestataf, reason), ConsoleLogType.damage);
-						finalamount = fafirestataf;
+							MCPIF.LogDiceroll (String.Format ("Player {0} receives {1} - {2}RS = {3} fire Damage because of {4}", shortname, finalamount, rs, firedamage, reason), ConsoleLogType.damage);
+						finalamount = firedamage;
 					} else {
 						// bis auf effektentfernung
 						MCPIF.LogDiceroll (String.Format ("{0} negates {1} {2} fire Damage with his Firebane because of {3}", shortname, finalamount, tp.ToString (), reason), ConsoleLogType.magic);
@@ -913,7 +912,7 @@ namespace PRIVIVAN.Model {
 		#endregion
 	}
 
-	#region K3Loader
+	#region CharacterClassLoader
 	/// <summary>
 	/// Klasse zum Laden der CharacterClasses. Macht nicht viel, nur strukturierung.
 	/// </summary>

@@ -214,9 +214,9 @@ namespace PRIVIVAN.Model
 				    TravelRoute.LandRouteQuality lr = route.getRoadQ(this.percOnRoute * 100f);
 					ts = settings.getLandSpeed(lr.speedtype, lr.quality);
                     string speedcalc = "Base Speed for " + lr.speedtype + " / " + lr.quality + " = " + ts;
-					PRIVIVANTime dsat = MCPIF.ctime;
+					PRIVIVANTime now = MCPIF.ctime;
 					// Night wraps past midnight, so either bound alone marks the hour as night.
-					if (dsat.timeFraction >= settings.nightFrom || dsat.timeFraction <= settings.nightTo) {
+					if (now.timeFraction >= settings.nightFrom || now.timeFraction <= settings.nightTo) {
 						ts *= settings.nightSpeed;
                         speedcalc += "\nx Nightspeed for journey after " + settings.nightFrom + " or before " + settings.nightTo + " = " + ts;
 					}
@@ -224,9 +224,9 @@ namespace PRIVIVAN.Model
 						ts *= settings.forcedSpeed;
                         speedcalc += "\nx Forced March Multiplier " + settings.forcedSpeed + " = " + ts;
 					}
-					float c30 = settings.getWeatherSpeed(MCPIF.cp.weather.uwsValue);
-					ts *= c30;
-                    speedcalc += "\nx Weathermod " + c30 + " for " + MCPIF.cp.weather.uwsValue + " = " + ts;
+					float weathermod = settings.getWeatherSpeed(MCPIF.cp.weather.uwsValue);
+					ts *= weathermod;
+                    speedcalc += "\nx Weathermod " + weathermod + " for " + MCPIF.cp.weather.uwsValue + " = " + ts;
 					if (this.oldts != ts)
 						MCPIF.Log("new Journey speed now " + ts);
 					this.oldts = ts;
@@ -243,8 +243,8 @@ namespace PRIVIVAN.Model
 		public int AUusage {
 			get {
 					int trAUd = settings.auday;
-					PRIVIVANTime dsat = MCPIF.ctime;
-					if (dsat.timeFraction >= settings.nightFrom || dsat.timeFraction <= settings.nightTo) {
+					PRIVIVANTime now = MCPIF.ctime;
+					if (now.timeFraction >= settings.nightFrom || now.timeFraction <= settings.nightTo) {
 						trAUd *= settings.aunight;
 					}
 					if (this.forcedmarch) {
@@ -293,13 +293,13 @@ namespace PRIVIVAN.Model
 			if (ev.type == "hunt" || ev.type == "rest" || ev.type == "herb") {
 				bool tipp = false;
 				if (MCPIF.cp.tipKnown(ev.hint)) {
-					Dice.SkillRoll netry = MCPIF.cp.ap.character[0].checkSkill("orientierung", 0);
-					tipp = netry.isSuccess;
+					Dice.SkillRoll orientation = MCPIF.cp.ap.character[0].checkSkill("orientierung", 0);
+					tipp = orientation.isSuccess;
 				}
 				bool knewplace = false;
 				if (!tipp && MCPIF.cp.knownPlaces.Contains(ev.id)) {
-					Dice.SkillRoll netry = MCPIF.cp.ap.character[0].checkSkill("orientierung", 2);
-					tipp = netry.isSuccess;
+					Dice.SkillRoll orientation = MCPIF.cp.ap.character[0].checkSkill("orientierung", 2);
+					tipp = orientation.isSuccess;
 					knewplace = true;
 				}
 				if (!tipp) {
@@ -393,14 +393,14 @@ namespace PRIVIVAN.Model
 
 
 			if (this.moving && (route.type == RouteType.land)) {
-                PRIVIVANTime dsat = MCPIF.ctime;
-				long dsatick = dsat.timestamplong;
+                PRIVIVANTime now = MCPIF.ctime;
+				long nowL = now.timestamplong;
                 long flagLimit = (long)(settings.breakInterval * PRIVIVANTime.oneDay);
-                float timefraction = dsat.timeFraction;
+                float timefraction = now.timeFraction;
                 int lowestAU = MCPIF.cp.ap.lowestAU();
 				// A camp is offered only after breakInterval days since the last break, and then
 				// only outside travel hours or when someone is below 10 stamina.
-				if (this.lastBreakL < dsatick - flagLimit && (timefraction >= settings.travelTo || timefraction <= settings.travelFrom || lowestAU < 10)) {
+				if (this.lastBreakL < nowL - flagLimit && (timefraction >= settings.travelTo || timefraction <= settings.travelFrom || lowestAU < 10)) {
 					doBreak("camp_suggest", true);
 					return true;
 				}

@@ -196,9 +196,9 @@ namespace PRIVIVAN.Model
 			if (type == RouteType.land) {
 				if (events.ContainsKey ("land"))
 					ranev.AddRange (events ["land"]);
-				string kil = getRoadQ (cpos).type.ToString ();
-				if (events.ContainsKey (kil))
-					ranev.AddRange (events [kil]);			
+				string landtype = getRoadQ (cpos).type.ToString ();
+				if (events.ContainsKey (landtype))
+					ranev.AddRange (events [landtype]);			
 			}
 			return ranev;
 		}

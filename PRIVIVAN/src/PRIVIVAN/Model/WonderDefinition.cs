@@ -105,14 +105,14 @@ namespace PRIVIVAN.Model {
 			// With anyone dead, only resurrect wonders are returned, skipping the feasibility
 			// pass; if none qualify the normal list continues.
 			if (deadguys) {
-				var thingsthatdowork = new List<WonderDefinition>();
+				var resurrectWonders = new List<WonderDefinition>();
 				foreach (var wd in result) {
 					if (wd.type == "resurrect") {
-						thingsthatdowork.Add(wd);
+						resurrectWonders.Add(wd);
 					}
 				}
-				if (thingsthatdowork.Count > 0) {
-					return thingsthatdowork;
+				if (resurrectWonders.Count > 0) {
+					return resurrectWonders;
 				}
 			}
 			
@@ -150,14 +150,14 @@ namespace PRIVIVAN.Model {
 			// A unique wonder stays possible while at least one party member has not received it
 			// yet.
 			if (unique) {
-				bool farewell = false;
+				bool eligible = false;
 				foreach (var cc in pp.character) {
 					if (!cc.hadUniqueWonder(id)) {
-						farewell = true;
+						eligible = true;
 						break;
 					}
 				}
-				if (!farewell)
+				if (!eligible)
 					return false;
 			}
 			
@@ -361,13 +361,13 @@ namespace PRIVIVAN.Model {
 		string modifyAttribute(PartyPart p) {
 			if (!affectall) {
 				// 1. Find weakest character not affected by wonder
-				int thatsme = 99;
+				int lowest = 99;
 				PlayerCharacter chosenone = null;
 				for(int i=0;i<p.character.Count;i++) {
-					if (p.character[i].attr(detail) < thatsme) {
+					if (p.character[i].attr(detail) < lowest) {
 						if (!unique || !p.character[i].hadUniqueWonder(id)) {
 							chosenone = p.character[i];
-							thatsme = p.character[i].attr(detail);
+							lowest = p.character[i].attr(detail);
 						}
 					}
 				}
@@ -397,12 +397,12 @@ namespace PRIVIVAN.Model {
 			if (!affectall) {
 				// scan for curse
 				PlayerCharacter chosenone = null;
-				DurableEffect theend = null;
+				DurableEffect curseEffect = null;
 				foreach(var pc in p.character) {
 					foreach(var de in pc.durableEffect) {
 						if (de.type == DurableEffectBase.Type.curse) {
 							chosenone = pc;
-							theend = de;
+							curseEffect = de;
 							break;
 						}
 					}
@@ -411,7 +411,7 @@ namespace PRIVIVAN.Model {
 				}
 				// Expects checkPossible to have confirmed a curse exists; otherwise chosenone is
 				// null here.
-				chosenone.effect.Remove(theend);
+				chosenone.effect.Remove(curseEffect);
 				return CraftyLocalization.Loca(
 					loctext, chosenone.shortname
 				);
@@ -446,13 +446,13 @@ namespace PRIVIVAN.Model {
 				bool foundone = false;
 				// At most 50 random picks; a party where everyone already has the effect returns
 				// the failure key instead of looping forever.
-				int ninetynine = 50;
+				int triesLeft = 50;
 				do { 
-					ninetynine--;
+					triesLeft--;
 					chosenone = p.character[UnityEngine.Random.Range(0, p.character.Count)];
 					if (!chosenone.hasDurableEffect(detail))
 						foundone = true;
-				} while (!foundone && ninetynine>0);
+				} while (!foundone && triesLeft>0);
 				
 				if (!foundone) {
 					return "failed_effect_everybody_has_"+detail;
