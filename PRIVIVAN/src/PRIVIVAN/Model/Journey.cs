@@ -79,7 +79,7 @@ namespace PRIVIVAN.Model
                     long days = Mathf.FloorToInt(test);
                     // Old saves store times as fractional days; 1.25 days becomes 86400 + 21600 =
                     // 108000 seconds.
-                    newvalue = (days * 86400L) + Mathf.RoundToInt( (test - days)* 86400f);
+                    newvalue = (days * PRIVIVANTime.oneDay) + Mathf.RoundToInt( (test - days)* PRIVIVANTime.oneDay);
                 }
                 else
                 {

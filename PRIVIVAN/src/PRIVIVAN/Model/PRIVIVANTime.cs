@@ -239,7 +239,7 @@ namespace PRIVIVAN.Model {
 		private void UpdateTSLong(float tsfloat)
 		{
 			// Floored to whole seconds. Float precision limits the result for large day counts.
-			this.timestamplong = (long)Math.Floor(tsfloat * 86400);
+			this.timestamplong = (long)Math.Floor(tsfloat * oneDay);
 		}
 	}
 }
