@@ -36,11 +36,11 @@ public class CraftyDDItem : MonoBehaviour
 
 	private void UpdateTable()
 	{
-		UITable component = NGUITools.FindInParents<UITable>(this.gameObject);
+		UITable table = NGUITools.FindInParents<UITable>(this.gameObject);
 
-		if (component != null)
+		if (table != null)
 		{
-			component.repositionNow = true;
+			table.repositionNow = true;
 		}
 	}
 
@@ -56,13 +56,13 @@ public class CraftyDDItem : MonoBehaviour
 			if (this._cs != null)
 				msg = this.itm.GetTooltip(this._cs.playerChar);
 			else
-				msg = this.itm.GetTooltip (null as PlayerCharacter);
+				msg = this.itm.GetTooltip (null);
 			// Shows only the first two entries of the tooltip array.
 			UICraftyTooltip.ShowText(msg[0], msg[1], this.transform.position);
 		}
 		else
 		{
-			UICraftyTooltip.ShowText((string)null, string.Empty);
+			UICraftyTooltip.ShowText(null, string.Empty);
 		}
 	}
 

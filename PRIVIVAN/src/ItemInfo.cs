@@ -135,16 +135,16 @@ public class ItemInfo : MonoBehaviour
 			var i = 0;
 			foreach(var uact in useactions) {
 				if (itm.baseitem.hasAction(uact)) {
-					var liu = itm.baseitem.getSpecificEffect(uact,string.Empty,string.Empty);
+					var effect = itm.baseitem.getSpecificEffect(uact,string.Empty,string.Empty);
 					// An action whose prerequisite is "level" is hidden while the item's level is
 					// below the required value.
-					if (!string.IsNullOrEmpty(liu.prereq) && liu.prereq == "level" && itm.level < liu.prereqval) continue;
+					if (!string.IsNullOrEmpty(effect.prereq) && effect.prereq == "level" && itm.level < effect.prereqval) continue;
 					if (i < 3) {
 						// At most three use-actions get a button even if more LabelButtons exist;
 						// the loop also stops once every LabelButton is filled.
 						LabelButton[i].bt.targetLabel.text = l.Get("inv_item" + uact);
 						LabelButton[i].act = ItemAction.use;
-						LabelButton[i].ie = liu;
+						LabelButton[i].ie = effect;
 						++i;
 						if (i >= LabelButton.Length) break;
 					}
@@ -267,39 +267,39 @@ public class ItemInfo : MonoBehaviour
 	{
 		if (caller != null) {
 			if (CharacterScreen.mInst.playerChar.canAct) {
-				var that = ItemAction.none;
+				var chosenaction = ItemAction.none;
 				ActionButton ab = null;
-				foreach(var ennt in allbt) {
+				foreach(var candidate in allbt) {
 					// The pressed button is matched by its GameObject name, so all buttons in
 					// allbt need distinct names.
-					if (sender.name == ennt.bt.gameObject.name) {
-						ab = ennt;
-						that = ab.act;
+					if (sender.name == candidate.bt.gameObject.name) {
+						ab = candidate;
+						chosenaction = ab.act;
 						break;
 					}
 				}
 				if (ab != null) {
-					var navn = caller.transform.parent.name;
+					var slotname = caller.transform.parent.name;
 					// Slot names may carry an "et_" prefix that consumeItem does not expect; this
 					// assumes the name has at least three characters.
-					if (navn.Substring(0,3) == "et_") {
-						navn = navn.Substring(3);
+					if (slotname.Substring(0,3) == "et_") {
+						slotname = slotname.Substring(3);
 					}
 
 					// Consuming in battle is blocked when the battle system returns a message; a
 					// successful action then ends the visual move.
-					if (that == ItemAction.consume && battleCheckBefore()) {
-						CharacterScreen.mInst.playerChar.consumeItem(navn, false);
+					if (chosenaction == ItemAction.consume && battleCheckBefore()) {
+						CharacterScreen.mInst.playerChar.consumeItem(slotname, false);
 						CharacterScreen.mInst.UpdateAll();
 						battleCheckAfter();
 					}
-					if (that == ItemAction.equip) { 
+					if (chosenaction == ItemAction.equip) { 
 						caller.autoequipItem();
 					}
-					if (that == ItemAction.use) {
+					if (chosenaction == ItemAction.use) {
 						handleUseItem(ab.ie);
 					}
-					if (that == ItemAction.delete) {
+					if (chosenaction == ItemAction.delete) {
 						CharacterScreen.mInst.DeleteItem(caller.transform.parent.name);
 						CharacterScreen.mInst.UpdateAll();
 					}
@@ -338,7 +338,7 @@ public class ItemInfo : MonoBehaviour
 	private void HandleOperateItemException(RPGException excomm, ref string script, ref string response, int which = 0) {
 		var lex = new List<RPGException>();
 		if (excomm.Message == "multiplestuff") {
-			foreach (var ex in (object[])excomm.data) {
+			foreach (var ex in excomm.data) {
 				lex.Add(ex as RPGException);
 			}
 		} else {
@@ -346,11 +346,11 @@ public class ItemInfo : MonoBehaviour
 		}
 		foreach (var ex in lex) {
 			if (ex.Message == "nomoreuses") {
-				var effect = (ItemEffect)((object[])ex.data)[0];
+				var effect = (ItemEffect)ex.data[0];
 				var usetype = effect.ofitem.baseitem.hasStringData("usestype");
 				response += CraftyLocalization.Loca("itemuses_nomoreuses_" + usetype);
 			} else if (ex.Message == "executescript") {
-				script += (string)((object[])ex.data)[0];
+				script += (string)ex.data[0];
 			} else {
 				response += ex.Message;
 			}
